@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System.Diagnostics;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 using static SymerenInstaller.CredentialManager;
 
 namespace SymerenInstaller
@@ -10,7 +9,7 @@ namespace SymerenInstaller
         [STAThread]
         static void Main()
         {
-            int count = Process.GetProcessesByName( Process.GetCurrentProcess().ProcessName).Length;
+            int count = ProcessFinder.GetProcessesByName( Process.GetCurrentProcess().ProcessName).Length;
             if (count > 1)
             {
                 MessageBox.Show("別のインストーラが動作中です。", "Instance Running", MessageBoxButtons.OK, MessageBoxIcon.Warning);

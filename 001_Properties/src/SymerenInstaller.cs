@@ -46,7 +46,7 @@ public class SymerenInstaller : Form
     {
         button1.Enabled = false;
 
-        Process[] processes = Process.GetProcessesByName("AldeDor");
+        Process[] processes = ProcessFinder.GetProcessesByName("AldeDor");
         if (processes.Length > 0)
         {
 
@@ -80,8 +80,7 @@ public class SymerenInstaller : Form
 
         FolderBrowserDialog dialog = new();
         dialog.Description = "せど楽シリーズのインストール先";
-        dialog.UseDescriptionForTitle = true;
-        dialog.InitialDirectory = SymerenAppDataPath;
+        dialog.SelectedPath = SymerenAppDataPath;
         dialog.ShowNewFolderButton = true;
 
         using (dialog)
@@ -226,8 +225,7 @@ public class SymerenInstaller : Form
         {
             FolderBrowserDialog dialog = new();
             dialog.Description = "せど楽シリーズのインストール先";
-            dialog.UseDescriptionForTitle = true;
-            dialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            dialog.SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             dialog.ShowNewFolderButton = true;
             using (dialog)
             {
