@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static Common.AppConfig;
-using static Common.EnumExtentions;
 using static AldeDor.CMForm;
 
 namespace AldeDor
@@ -177,13 +176,12 @@ namespace AldeDor
                 return;
 
             }
-            byte[] tmpHashBytes = Rfc2898DeriveBytes.Pbkdf2(
+            byte[] tmpHashBytes = new Rfc2898DeriveBytes(
                        password: tmpAns.pwd,
                        salt: saltBytes,//rfc生成では[16]固定らしい
                        iterations: 100_000,
-                       hashAlgorithm: HashAlgorithmName.SHA256,
-                       outputLength: 32
-                   );
+                       hashAlgorithm: HashAlgorithmName.SHA256
+                   ).GetBytes(32);
             var reObj = new
             {
                 type = "registerUser",
@@ -229,13 +227,12 @@ namespace AldeDor
                 }.ToJson());
                 return;
             }
-            byte[] tmpHashBytes = Rfc2898DeriveBytes.Pbkdf2(
+            byte[] tmpHashBytes = new Rfc2898DeriveBytes(
                         password: tmpAns.pwd,
                         salt: Convert.FromBase64String(tmpAns.salt),//rfc生成では[16]固定らしい
                        iterations: 100_000,
-                       hashAlgorithm: HashAlgorithmName.SHA256,
-                       outputLength: 32
-                   );
+                       hashAlgorithm: HashAlgorithmName.SHA256
+                   ).GetBytes(32);
             var jwtHandler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler();
             var tokenDescriptor = new Microsoft.IdentityModel.Tokens.SecurityTokenDescriptor
             {

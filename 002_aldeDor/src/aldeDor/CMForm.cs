@@ -3,7 +3,6 @@ using Common.MiviNo.Az;
 using Common;
 using AldeDor;
 using AldeDor.App.Infrastructure;
-using AldeDor.App.Views;
 using Google.Cloud.BigQuery.V2;
 using Google.Cloud.Storage.V1;
 using Microsoft.Win32;
@@ -11,7 +10,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using App.Infrastructure;
-using App.Sof;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Dynamic;
@@ -266,7 +264,7 @@ namespace AldeDor
         {
             if (this._Browser.InvokeRequired)
             {
-                return await this._Browser.Invoke(async () =>
+                return await (Task<string>)this._Browser.Invoke(async () =>
                 {
                     return await this._Browser.ExecuteScriptAsync(js);
                 });

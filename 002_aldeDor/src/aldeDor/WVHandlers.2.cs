@@ -36,18 +36,18 @@ namespace AldeDor
         private async Task _PatchJob(string uid, string patchId)
         {
             var (ok, _, script) = await AzFSHelper.DownloadTextFileFromFileShare($"Patches/patch-{_CurrentSelectedLaunchAppName}-{uid}.csx");
-            var dom = new App.DynamicDOM(JsInvoker);
+            var dom = new global::App.DynamicDOM(JsInvoker);
             try
             {
                 if (!ok || script == null) { dom["window.app"].addMessage("<strong>パッチが見つかりません.　</strong>恐れ入りますがお問い合わせください."); return; }
 
-                await App.Infrastructure.CsScript.RunCsScriptAsync(script, new { uid = uid, patch_id = patchId }.ToJson());
+                await global::App.Infrastructure.CsScript.RunCsScriptAsync(script, new { uid = uid, patch_id = patchId }.ToJson());
                 dom["window.app"].addMessage("<strong>パッチの実行が終わりました. アプリを終了し再起動してください.</strong>");
             }
             finally { dom.Dispose(); }
         }
 
-        private async Task<(bool, string)> __CheckLatestVersion(string? ver)
+        private async Task<(bool status, string errMsg)> __CheckLatestVersion(string? ver)
 		{
             if(string.IsNullOrEmpty(_CurrentSelectedLaunchAppName) || !_AppConfig.ContainsKey(_CurrentSelectedLaunchAppName))
             {
@@ -55,6 +55,7 @@ namespace AldeDor
                 return (false, "選択したアプリIDが異常です.");
             }
             var acfg = _AppConfig[_CurrentSelectedLaunchAppName];
+            this.ver = ver;
 
             try
             {
@@ -104,7 +105,7 @@ namespace AldeDor
 		{			
 		}
 		
-		private async Task<(bool, string)> __LaunchApp()
+		private async Task<(bool status, string errMsg)> __LaunchApp()
 		{
             if (string.IsNullOrEmpty(_CurrentSelectedLaunchAppName) || !_AppConfig.ContainsKey(_CurrentSelectedLaunchAppName))
             {

@@ -1,8 +1,7 @@
 using HttpServerLite;
 using Microsoft.Web.WebView2.Core;
 using AldeDor.App;
-using AldeDor.App.DeviceInfrastructure;
-using AldeDor.Common;
+using Common;
 using System.Diagnostics;
 using System.Text.Json;
 
@@ -11,7 +10,7 @@ namespace AldeDor
     public partial class CMForm : Form
     {
         #region Handlers
-        async Task<(bool, string)> __CheckLatestVersion()
+        async Task<(bool, string)> _CheckLatestVersion_AI()
         {
             try
             {
@@ -173,7 +172,7 @@ namespace AldeDor
             }
         }
 
-        async Task<(bool, string)> __LaunchApp()
+        async Task<(bool, string)> _LaunchApp_AI()
         {
             try
             {

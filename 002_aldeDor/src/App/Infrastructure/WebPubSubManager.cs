@@ -201,6 +201,11 @@ namespace App.Infrastructure
 
 		public string UserAccount => _UserId;
 
+		public bool IsConnected => _WebSock?.State == WebSocketState.Open;
+
+		public Task SendStringAsync(string message) =>
+			_WebSock!.SendAsync(new ArraySegment<byte>(System.Text.Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None);
+
 		public void SetRemoteBrowserController(Action<string, string, string> controller)
 		{
 			_RemoteBrowserController = controller;

@@ -1,6 +1,4 @@
 using Azure;
-using Common.DataTypes.BingDataTypes;
-using Common.TemplateManager;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -432,6 +430,12 @@ namespace Common.DataTypes
 			return matchedList;
 		}
 
+		private static bool _TryParseEnum(Type type, string value, out object? result)
+		{
+			try { result = Enum.Parse(type, value, true); return true; }
+			catch { result = null; return false; }
+		}
+
 		public object? this[string key]
 		{
 			get
@@ -516,7 +520,7 @@ namespace Common.DataTypes
 							{
 								convertedValue = b;
 							}
-							else if (propType.IsEnum && Enum.TryParse(propType, strValue, true, out var enumVal))
+							else if (propType.IsEnum && _TryParseEnum(propType, strValue, out var enumVal))
 							{
 								convertedValue = enumVal;
 							}
@@ -638,7 +642,7 @@ namespace Common.DataTypes
 			}
 			if (!string.IsNullOrEmpty(_Left["Jan"] as string) && !string.IsNullOrEmpty(_Right["Jan"] as string))
 			{
-				if ((_Left["Jan"] as string)!.Split([','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(r => (_Right["Jan"] as string)!.Split([','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(rr => rr == r)))
+				if ((_Left["Jan"] as string)!.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).Any(r => (_Right["Jan"] as string)!.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).Any(rr => rr == r)))
 				{
 					__Mark(true);
 					return true;

@@ -139,7 +139,7 @@ namespace Common
         static string ToBase62(byte[] bytes)
         {
             // big-endian 明示
-            BigInteger bi = new BigInteger(bytes, isUnsigned: true, isBigEndian: true);
+            BigInteger bi = new BigInteger(bytes.Reverse().Append((byte)0).ToArray());
 
             var sb = new StringBuilder();
             while (bi > 0)
@@ -175,7 +175,7 @@ namespace Common
             byte[] bytes = guid.ToByteArray();
 
             // big-endian として解釈させる
-            BigInteger bi = new BigInteger(bytes, isUnsigned: true, isBigEndian: true);
+            BigInteger bi = new BigInteger(bytes.Reverse().Append((byte)0).ToArray());
 
             var sb = new StringBuilder();
             while (bi > 0)
@@ -200,7 +200,7 @@ namespace Common
             }
 
             // ✅ big-endian で取り出す
-            byte[] bytes = value.ToByteArray(isUnsigned: true, isBigEndian: true);
+            byte[] bytes = value.ToByteArray().Reverse().SkipWhile(b => b == 0).ToArray();
 
             // ✅ 長さを補って 16 バイトに整える
             if (bytes.Length < 16)

@@ -51,9 +51,10 @@ namespace Common
         }
 
 
-        public static string ToJson(this object obj, bool indented = false)
+        public static string ToJson(this object obj, bool indented = false, bool autoResolveCircularReference = false)
         {
-            return JsonConvert.SerializeObject(obj, indented ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None);
+            return JsonConvert.SerializeObject(obj, indented ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None,
+                new JsonSerializerSettings { ReferenceLoopHandling = autoResolveCircularReference ? ReferenceLoopHandling.Ignore : ReferenceLoopHandling.Error });
         }
 
         /// <summary>

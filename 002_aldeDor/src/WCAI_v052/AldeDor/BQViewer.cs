@@ -1,7 +1,6 @@
 using App;
 using Common.DataTypes;
 using Common.MiviNo.Google;
-using Common.MiviNo.Serp;
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.Scripting;
 using Microsoft.Web.WebView2.Core;
@@ -22,7 +21,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static Common.CsExtensions;
-using static HMacSignedChallengeGenerator;
 
 
 namespace AldeDor
@@ -175,7 +173,7 @@ namespace AldeDor
                 </div>
             ".TrimInlineCode());
 
-            using (var dom = new App.DynamicDOM(JsInvoker))
+            using (var dom = new global::App.DynamicDOM(JsInvoker))
             {
                 dom["#tableView"].innerHTML = entriesView.ToString();
             }
@@ -273,7 +271,7 @@ namespace AldeDor
                 innerHtmlStr.AppendLine(@$"
                     <div class=""log-row"">
                         <div class=""log-header"" onclick=""toggleJson(this)"">
-                            ▶ {SE(i.Item.Url, 72)}
+                            ▶ {_HtmlEncodeTruncated(i.Item.Url, 72)}
                         </div>
                         <pre class=""log-json folded"">
                             <p style=""cursor:pointer; font-style:italic; color: #00f; "" onclick=""openBrowser('{i.Item.TaskId}', '{i.Item.Id}')"">🔗 jump</p>
@@ -282,7 +280,7 @@ namespace AldeDor
                     </div>
                 ".TrimInlineCode());
             });
-            using (var dom = new App.DynamicDOM(JsInvoker))
+            using (var dom = new global::App.DynamicDOM(JsInvoker))
             {
                 dom["#entries-view"].innerHTML = innerHtmlStr.ToString();
             }

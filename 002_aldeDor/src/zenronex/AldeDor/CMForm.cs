@@ -1,8 +1,5 @@
 using App;
-using App.Common;
-using App.Domain.Repositories;
 using App.Infrastructure;
-using App.Infrastructure.Repositories;
 using Azure.Messaging.WebPubSub;
 using Common;
 using Microsoft.Web.WebView2.WinForms;
@@ -18,12 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Windows.Forms;
-using static App.Common.TransitLogEntry;
-using static App.Infrastructure.Repositories.SecretsRepository;
-using static AldeDor.CMClientIF;
-using static AldeDor.CMUtils;
-using static AldeDor.RPCObject;
-using static AldeDor.RunAppServer;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace AldeDor;
@@ -99,7 +90,7 @@ public partial class CMForm : Form
 
         if (InvokeRequired)
         {
-            await Invoke(action);
+            await (Task)Invoke(action);
         }
         else
         {
@@ -134,7 +125,7 @@ public partial class CMForm : Form
 
         if (InvokeRequired)
         {
-            await Invoke(action);
+            await (Task)Invoke(action);
         }
         else
         {
@@ -142,7 +133,7 @@ public partial class CMForm : Form
         }
     }
 
-    private AzLogQueryContext? _AzLogQueryContext;
+    private _AzLogQueryContext_? _AzLogQueryContext;
     private async Task queryAzLog(string msg)
     {
         var mo = msg?.ToAnonType(new { date = "", func = "", disp = false, syslog = false, word = "", update = 0 });
@@ -331,7 +322,7 @@ public partial class CMForm : Form
                             var (tmp, hit) = __EscapeHtml(text, uid);
                             body = tmp;
 
-                            var uri = rd(src);
+                            var uri = _MakeSourceLink(src);
                             Console.WriteLine(uri);
                             body = $"<a href=\"{System.Net.WebUtility.HtmlEncode(uri?.ToString())}\" target=\"_blank\">{System.Net.WebUtility.HtmlEncode(src)}</a><br>" + string.Join("<br>", body.Split("<br>").Select(line =>
                                 Regex.Replace(line, "^ +", match => string.Concat(Enumerable.Repeat("&nbsp;", match.Value.Length)))

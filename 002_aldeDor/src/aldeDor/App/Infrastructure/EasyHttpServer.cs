@@ -103,7 +103,7 @@ namespace App.Infrastructure
         /// <summary>
         /// 路由執行
         /// </summary>
-        private async Task DefaultRoute(HttpContext ctx)
+        private async Task DefaultRoute(HttpServerLite.HttpContext ctx)
         {
             try
             {
@@ -255,7 +255,7 @@ namespace App.Infrastructure
         }
 
         private const int _BufferSize = 1048576;
-        private static void SendFile(HttpContext ctx, string file, string contentType, int bufferSize)
+        private static void SendFile(HttpServerLite.HttpContext ctx, string file, string contentType, int bufferSize)
         {
             byte[] buffer = new byte[bufferSize]; // 1 MB buffer
             long contentLength = new FileInfo(file).Length;

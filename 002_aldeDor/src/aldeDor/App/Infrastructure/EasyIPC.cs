@@ -280,7 +280,7 @@ namespace App.Infrastructure
         /// <summary>
         /// 將 object 轉換為 JSON 後，寫入 shm 和 backup 檔案
         /// </summary>
-        public bool Enqueue(object obj, byte[] extra)
+        public bool Enqueue(object obj, byte[] extra = null)
         {
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(obj);
 

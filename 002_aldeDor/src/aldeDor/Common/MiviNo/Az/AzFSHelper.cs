@@ -1,7 +1,6 @@
 using Azure;
 using Azure.Storage.Files.Shares;
 using Azure.Storage.Files.Shares.Models;
-using Common.MiviNo.Gcs;
 using Google;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
@@ -11,8 +10,8 @@ namespace Common.MiviNo.Az
 {
     public class AzFSHelper
     {
-        public const string _MetaData = "<ENCRYPTED_CONNECTION_STRING>";
-        private const string _AesKey = "<AES_KEY>";
+        public static string _MetaData => EnvManager.Instance.Get("AzFSMetaData", "<ENCRYPTED_CONNECTION_STRING>");
+        private static string _AesKey => EnvManager.Instance.Get("AzFSAesKey", "<AES_KEY>");
         private const string _ShareName = "lorlaria-fs00";
 
 
@@ -20,7 +19,7 @@ namespace Common.MiviNo.Az
         /// Az File Storage からファイルを取得し文字列として返す
         /// </summary>
         /// <returns>取得成否、HTTPコード、文字列</returns>
-        public static async Task<(bool, int, string)> DownloadTextFileFromFileShare(string path)
+        public static async Task<(bool status, int code, string content)> DownloadTextFileFromFileShare(string path)
         {
             try
             {
@@ -212,7 +211,7 @@ namespace Common.MiviNo.Az
             }
         }
 
-        public static async Task<(bool, int, T?)> DownloadObject<T>(string objectName)
+        public static async Task<(bool status, int code, T? result)> DownloadObject<T>(string objectName)
         {
             try
             {
