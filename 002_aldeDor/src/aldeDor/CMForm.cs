@@ -89,7 +89,7 @@ namespace AldeDor
 
                 var sec = new EventWaitHandleSecurity();
                 sec.AddAccessRule(rule);
-                evt.SetAccessControl(sec);
+                try { evt.SetAccessControl(sec); } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
             }
 
             ShowInTaskbar = false; // initial state

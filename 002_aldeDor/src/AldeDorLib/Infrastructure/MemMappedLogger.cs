@@ -71,7 +71,7 @@ public class MemMappedLogger
         MutexSecurity ms = new();
         ms.AddAccessRule(mar);
         _GlobalMutex = new Mutex(false, _GlobalMutexName);
-        _GlobalMutex.SetAccessControl(ms);
+        try { _GlobalMutex.SetAccessControl(ms); } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
 
 
         // バックアップファイル作成
@@ -97,7 +97,7 @@ public class MemMappedLogger
         var ews = new EventWaitHandleSecurity();
         ews.AddAccessRule(ear);
         _LogSignalEvent = new EventWaitHandle(false, EventResetMode.ManualReset, _LogSignalEventName);
-        _LogSignalEvent.SetAccessControl(ews);
+        try { _LogSignalEvent.SetAccessControl(ews); } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
         
         Task.Factory.StartNew(
             () => _LoggingThread(CancellationToken.None),
@@ -118,6 +118,7 @@ public class MemMappedLogger
                 fs.Write(new byte[size]);
             }
            
+            try {
             var fi = new FileInfo(filePath);
             var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             var ac = fi.GetAccessControl();
@@ -126,6 +127,7 @@ public class MemMappedLogger
             FileSystemRights.FullControl,
             AccessControlType.Allow));
             fi.SetAccessControl(ac);
+            } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
         }
     }
 

@@ -118,12 +118,14 @@ namespace App.Infrastructure
                 }
 
                 // 2) 設定 ACL
+                try {
                 var fi = new FileInfo(filePath);
                 var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 var acl = fi.GetAccessControl();
                 acl.AddAccessRule(new FileSystemAccessRule(
                     sid, FileSystemRights.FullControl, AccessControlType.Allow));
                 fi.SetAccessControl(acl);
+                } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
             }
             void __ApplySecurityToMutex(Mutex mutex)
             {
@@ -135,7 +137,7 @@ namespace App.Infrastructure
 
                 var sec = new MutexSecurity();
                 sec.AddAccessRule(rule);
-                mutex.SetAccessControl(sec);
+                try { mutex.SetAccessControl(sec); } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
             }
 
             // 0) 先建立備份檔案
