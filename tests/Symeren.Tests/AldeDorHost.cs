@@ -1,0 +1,71 @@
+using System.Reflection;
+using Xunit;
+using AldeDor;
+using Common;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+/// <summary>Starts CMForm as Program.Main does, on its own UI thread, against the cloud stand-in (tests/run);
+/// page messages go in through the WebView2 stand-in. One form a process, as in the program.</summary>
+public sealed class AldeDorHost
+{
+    static readonly Lazy<AldeDorHost> _Shared = new(() => new AldeDorHost());
+    public static AldeDorHost Shared => _Shared.Value;
+
+    public static readonly string CloudData = Environment.GetEnvironmentVariable("CLOUD_DATA")!;
+    public readonly CMForm Form;
+    public readonly CoreWebView2 Web;
+    readonly Thread _Thread;
+
+    AldeDorHost()
+    {
+        CMForm? form = null;
+        _Thread = new Thread(() => { form = new CMForm(); Application.Run(form); });
+        _Thread.SetApartmentState(ApartmentState.STA);
+        _Thread.Start();
+        Assert.True(WaitUntil(() => form != null && Ui.Field<WebView2>(form, "_Browser").CoreWebView2?.Navigations.Count > 0), "AldeDor opens its first page");
+        Form = form!;
+        Web = Ui.Field<WebView2>(Form, "_Browser").CoreWebView2!;
+    }
+
+    public EnvManager Env => EnvManager.Instance;
+
+    /// <summary>What the page's window.chrome.webview.postMessage({type, payload}) sends</summary>
+    public void Post(string type, object? payload = null) => Web.PostPageMessage(new { type, payload }.ToJson());
+
+    public T OnUi<T>(Func<T> f) => (T)Form.Invoke(f);
+
+    public static bool WaitUntil(Func<bool> condition, int ms = 20000)
+    {
+        for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(100))
+            if (condition()) return true;
+        return condition();
+    }
+
+    public static object? Call(object o, string method, params object?[] args) =>
+        o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args);
+
+    /// <summary>Runs AldeDor.exe as its own process with the local server on another port; returns what it printed after the wait.</summary>
+    public static string RunProcess(Action<System.Diagnostics.Process> whileRunning)
+    {
+        string dir = Path.GetDirectoryName(typeof(CMForm).Assembly.Location)!;
+        string settings = Path.Combine(dir, "AldeDor.settings.json"), saved = File.ReadAllText(settings);
+        File.WriteAllText(settings, saved.Replace("1985", "1986"));
+        var output = new System.Text.StringBuilder();
+        using var p = new System.Diagnostics.Process { StartInfo = new("mono", "AldeDor.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true } };
+        p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+        p.Start();
+        p.BeginOutputReadLine();
+        try
+        {
+            Assert.True(WaitUntil(() => { lock (output) return output.ToString().Contains("HttpSrv:> /scm/"); }), "AldeDor opens its first page");
+            whileRunning(p);
+        }
+        finally
+        {
+            p.Kill();
+            File.WriteAllText(settings, saved);
+        }
+        lock (output) return output.ToString();
+    }
+}
