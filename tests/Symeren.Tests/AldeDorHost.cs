@@ -35,6 +35,23 @@ public sealed class AldeDorHost
 
     public T OnUi<T>(Func<T> f) => (T)Form.Invoke(f);
 
+    /// <summary>A file of the Azure Files share in the cloud stand-in's data</summary>
+    public static string Share(string path) => Path.Combine(CloudData, "files", "lorlaria-fs00", path);
+
+    /// <summary>Each test its own credential store</summary>
+    public static void NewCredentialStore() =>
+        Environment.SetEnvironmentVariable("SYMEREN_CREDENTIAL_DIR", Path.Combine(Path.GetTempPath(), "cred-" + Guid.NewGuid()));
+
+    (int nav, int js, int post) _Mark;
+    /// <summary>From here on, a test sees only what its own job recorded</summary>
+    public void Mark() => _Mark = (Web.Navigations.Count, Web.Scripts.Count, Web.PostedMessages.Count);
+    public IEnumerable<string> Navigations => Web.Navigations.Skip(_Mark.nav);
+    public IEnumerable<string> Scripts => Web.Scripts.Skip(_Mark.js);
+    public IEnumerable<string> Posted => Web.PostedMessages.Skip(_Mark.post);
+    public bool Navigated(string url) => WaitUntil(() => Navigations.Contains(url));
+    public bool Ran(string script) => WaitUntil(() => Scripts.Any(s => s.Contains(script)));
+    public bool Answered(string message) => WaitUntil(() => Posted.Any(m => m.Contains(message)));
+
     public static bool WaitUntil(Func<bool> condition, int ms = 20000)
     {
         for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(100))

@@ -27,6 +27,9 @@ namespace App.Infrastructure
             "Newtonsoft.Json","Newtonsoft.Json.Linq",
             "AldeDor",
         };
+        /// <summary>名前の参照を読み込んだアセンブリにする (Mono は名前だけの参照を解決しない)。アセンブリでない名前は除く</summary>
+        private static IEnumerable<System.Reflection.Assembly> _ReferencedAssemblies => _References
+            .Select(n => { try { return System.Reflection.Assembly.Load(n); } catch { return null; } }).Where(a => a != null)!;
         private static string[] _Imports = new string[] {
             "System",
             "System.Collections.Generic",
@@ -56,7 +59,7 @@ namespace App.Infrastructure
             {
                 // ✅ 正確設定參考與命名空間
                 var scriptOptions = ScriptOptions.Default
-                .WithReferences(_References) // 變數
+                .WithReferences(_ReferencedAssemblies) // 變數
                 .WithImports(_Imports).
                 WithLanguageVersion(LanguageVersion.Latest);
 
@@ -89,7 +92,7 @@ namespace App.Infrastructure
             {
                 // ✅ 正確設定參考與命名空間
                 var scriptOptions = ScriptOptions.Default
-                .WithReferences(_References) // 變數
+                .WithReferences(_ReferencedAssemblies) // 變數
                 .WithImports(_Imports).
                 WithLanguageVersion(LanguageVersion.Latest);
 
