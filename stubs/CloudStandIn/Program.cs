@@ -3,6 +3,7 @@
 //   the product's Azure Functions (debug-tunnel)                       /api/debug-tunnel            Functions.cs
 //   Log Analytics query API + its AAD token endpoint                   /v1/workspaces/..., /{tenant}/oauth2/token   LogAnalytics.cs
 //   Azure Web PubSub hub (client websocket + REST send)                /client/hubs/..., /api/hubs/...             WebPubSubHub.cs
+//   Google Cloud Storage JSON API subset + its OAuth token endpoint    /storage/v1/..., /upload/..., /download/..., /token   Gcs.cs
 // Start (from the repo root):
 //   dotnet run --project stubs/CloudStandIn -- --urls http://127.0.0.1:7071 --data <folder>
 //   or: dotnet stubs/CloudStandIn/bin/Debug/net10.0/CloudStandIn.dll --urls http://127.0.0.1:7071 --data <folder>
@@ -25,7 +26,8 @@ app.Use(async (ctx, next) =>
 });
 Functions.Map(app, data);
 LogAnalytics.Map(app, data);
-WebPubSubHub.Map(app);
+WebPubSubHub.Map(app, data);
+Gcs.Map(app, Path.Combine(data, "gcs"));
 AzureFiles.Map(app, Path.Combine(data, "files"));
 app.Run();
 

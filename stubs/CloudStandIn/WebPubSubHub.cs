@@ -6,9 +6,12 @@
 //   POST /api/hubs/{hub}/users/{user}/:send          body = message -> that user's connections, 202
 //   POST /api/hubs/{hub}/:closeConnections           closes every connection of the hub, 204
 // Messages reach clients unchanged, as text frames (binary frames for application/octet-stream bodies).
-// Messages that clients send are read and dropped (there is no upstream). Hub names are case-insensitive.
+// Text messages that clients send (there is no upstream to hand them to) are appended, one JSON line each,
+// {"user":"<sub of the connection, null when none>","text":"<message>"}, to <data>/webpubsub/<hub, lower-cased>.jsonl;
+// binary ones are read and dropped. Hub names are case-insensitive.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
 
 static class WebPubSubHub
@@ -16,8 +19,10 @@ static class WebPubSubHub
     sealed record Conn(string? User, WebSocket Socket, SemaphoreSlim Lock);
     static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, Conn>> Hubs = new(StringComparer.OrdinalIgnoreCase);
     static ConcurrentDictionary<string, Conn> Hub(string hub) => Hubs.GetOrAdd(hub, _ => new());
+    static readonly object AppendLock = new();
+    static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-    public static void Map(WebApplication app)
+    public static void Map(WebApplication app, string data)
     {
         app.Map("/client/hubs/{hub}", async (HttpContext ctx, string hub) =>
         {
@@ -32,6 +37,7 @@ static class WebPubSubHub
             try
             {
                 var buffer = new byte[16 * 1024];
+                using var message = new MemoryStream();
                 while (ws.State == WebSocketState.Open)
                 {
                     var r = await ws.ReceiveAsync(buffer, ctx.RequestAborted);
@@ -40,6 +46,11 @@ static class WebPubSubHub
                         if (ws.State == WebSocketState.CloseReceived) await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                         break;
                     }
+                    if (r.MessageType != WebSocketMessageType.Text) continue;
+                    message.Write(buffer, 0, r.Count);
+                    if (!r.EndOfMessage) continue;
+                    Received(data, hub, user, Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+                    message.SetLength(0);
                 }
             }
             catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
@@ -69,6 +80,14 @@ static class WebPubSubHub
         var targets = Hub(hub).Values.Where(c => user == null || c.User == user);
         await Task.WhenAll(targets.Select(c => Locked(c, () => c.Socket.SendAsync(message, type, true, CancellationToken.None))));
         return Results.StatusCode(202);
+    }
+
+    // a text message a client sent, as one JSON line of <data>/webpubsub/<hub>.jsonl
+    static void Received(string data, string hub, string? user, string text)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(data, "webpubsub")).FullName;
+        var line = JsonSerializer.Serialize(new { user, text }, Plain) + "\n";
+        lock (AppendLock) File.AppendAllText(Path.Combine(folder, hub.ToLowerInvariant() + ".jsonl"), line);
     }
 
     // one send/close at a time per socket; a dead socket is skipped (its receive loop removes it)

@@ -400,7 +400,7 @@ namespace App.Infrastructure
 							_ApplicationCallback(new
 							{
 								cmd = "[log-url]",
-								id = from,
+								from = from,
 								url = dyn.url.ToString(),
 							});
 						}

@@ -24,17 +24,26 @@ namespace Common.MiviNo.Google
             {
                 var scopes = new[] { StorageService.Scope.DevstorageFullControl };
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(json))
-                    credential = GoogleCredential.FromServiceAccountCredential(ServiceAccountCredential.FromServiceAccountData(stream)).CreateScoped(scopes);
+                {
+                    // トークンのエンドポイントは設定 (既定は資格情報の token_uri)
+                    var data = Newtonsoft.Json.Linq.JObject.Parse(new StreamReader(stream).ReadToEnd());
+                    data["token_uri"] = EnvManager.Instance.Get("GoogleTokenEndpoint", (string)data["token_uri"]);
+                    credential = GoogleCredential.FromServiceAccountCredential(ServiceAccountCredential.FromServiceAccountData(new MemoryStream(Encoding.UTF8.GetBytes(data.ToString())))).CreateScoped(scopes);
+                }
                 return true;
             }
             return false;
         }
 
+        /// <summary>ストレージのエンドポイントは設定 (既定は Google)</summary>
+        private static StorageClient _CreateClient() =>
+            new StorageClientBuilder { Credential = credential, BaseUri = EnvManager.Instance.Get<string?>("GcsEndpoint", null) }.Build();
+
         public string UploadFile(string bucketName, string localPath, string objectName)
         {
             if (credential == null && !_Authenticate()) throw new Exception("GCS authentication failed.");
 
-            var storageClient = StorageClient.Create(credential);
+            var storageClient = _CreateClient();
             using (var f = File.OpenRead(localPath))
             {
                 // As soon as Upload returns, the file has been successfully stored.
@@ -46,7 +55,7 @@ namespace Common.MiviNo.Google
         {
             if (credential == null && !_Authenticate()) throw new Exception("GCS authentication failed.");
 
-            var storageClient = StorageClient.Create(credential);
+            var storageClient = _CreateClient();
             using (var f = File.OpenRead(localPath))
             {
                 // As soon as Upload returns, the file has been successfully stored.
@@ -61,7 +70,7 @@ namespace Common.MiviNo.Google
             {
                 if (credential == null && !_Authenticate()) throw new Exception("GCS authentication failed.");
 
-                var storageClient = StorageClient.Create(credential);
+                var storageClient = _CreateClient();
                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(ao, Formatting.Indented))))
                 {
                     // As soon as Upload returns, the file has been successfully stored.
@@ -84,7 +93,7 @@ namespace Common.MiviNo.Google
             {
                 if (credential == null && !_Authenticate()) throw new Exception("GCS authentication failed.");
 
-                var storageClient = StorageClient.Create(credential);
+                var storageClient = _CreateClient();
                 var obj = storageClient.GetObject(bucketName, objectName);
                 if (obj == null) return (false, 404, default(T));
                 using (var memoryStream = new MemoryStream())
@@ -113,7 +122,7 @@ namespace Common.MiviNo.Google
             {
                 if (credential == null && !_Authenticate()) return (false, 401, default(T));
 
-                var storageClient = StorageClient.Create(credential);
+                var storageClient = _CreateClient();
                 var obj = storageClient.GetObject(bucketName, objectName);
                 if (obj == null) return (false, 404, default(T));
                 using (var memoryStream = new MemoryStream())
@@ -142,7 +151,7 @@ namespace Common.MiviNo.Google
             {
                 if (credential == null && !_Authenticate()) return (false, 401, null);
 
-                var storageClient = StorageClient.Create(credential);
+                var storageClient = _CreateClient();
                 var obj = storageClient.GetObject(bucketName, objectName);
                 if (obj == null) return (false, 404, null);
                 using (var memoryStream = new MemoryStream())
@@ -171,7 +180,7 @@ namespace Common.MiviNo.Google
             {
                 if (credential == null && !_Authenticate()) return (false, 401, null);
 
-                var storageClient = StorageClient.Create(credential);
+                var storageClient = _CreateClient();
                 var obj = storageClient.GetObject(bucketName, objectName);
                 if (obj == null) return (false, 404, null);
                 using (var memoryStream = new MemoryStream())
@@ -198,7 +207,7 @@ namespace Common.MiviNo.Google
             {
                 if (credential == null && !_Authenticate()) return (false, 401, null);
 
-                var storageClient = StorageClient.Create(credential);
+                var storageClient = _CreateClient();
                 var obj = storageClient.GetObject(bucketName, objectName);
                 if (obj == null) return (false, 404, null);
 

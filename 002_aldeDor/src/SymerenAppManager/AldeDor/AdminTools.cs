@@ -124,7 +124,7 @@ public partial class CMForm : Form
                 };
                 var content = new StringContent(kql.ToJson(false), System.Text.Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync($@"https://api.loganalytics.io/v1/workspaces/{workspace}/query", content);
+                var response = await client.PostAsync($@"{EnvManager.Instance.Get("LogAnalyticsEndpoint", "https://api.loganalytics.io")}/v1/workspaces/{workspace}/query", content);
 
                 // 結果を取得
                 RawResult = await response.Content.ReadAsStringAsync();
@@ -240,7 +240,7 @@ public partial class CMForm : Form
                 };
                 var content = new StringContent(kql.ToJson(false), System.Text.Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync($@"https://api.loganalytics.io/v1/workspaces/{workspace}/query", content);
+                var response = await client.PostAsync($@"{EnvManager.Instance.Get("LogAnalyticsEndpoint", "https://api.loganalytics.io")}/v1/workspaces/{workspace}/query", content);
 
                 // 結果を取得
                 RawResult = await response.Content.ReadAsStringAsync();
@@ -293,7 +293,7 @@ public partial class CMForm : Form
                                                     };
 
                 var content = new FormUrlEncodedContent(values);
-                var response = await http.PostAsync($@"https://login.microsoftonline.com/{tenantId}/oauth2/token", content);
+                var response = await http.PostAsync($@"{EnvManager.Instance.Get("AzureAdEndpoint", "https://login.microsoftonline.com")}/{tenantId}/oauth2/token", content);
                 var responseString = await response.Content.ReadAsStringAsync();
                 using var json = System.Text.Json.JsonDocument.Parse(responseString);
                 TokenObtained = DateTime.UtcNow;

@@ -329,9 +329,11 @@ namespace AldeDor
             }
             try
             {
+                bool mono = Type.GetType("Mono.Runtime") != null; // Mono 6.6 以降は URL をシェル実行できないので xdg-open に渡す
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = item.Item.Url,
+                    FileName = mono ? "xdg-open" : item.Item.Url,
+                    Arguments = mono ? item.Item.Url : "",
                     UseShellExecute = true
                 });
             }

@@ -75,8 +75,8 @@ namespace AldeDor.App.Infrastructure
                 _Ipc = EasyIPC.NewHost(_DirOfMmf, _DequeueCallback);
                 _Cts = new CancellationTokenSource();
                 _MainTask = Task.Run(async () => { await _ProcMain(_Cts.Token); });
-                var path = @"C:\Users\devuser\source\repos\AldeDor\RmRBC\bin\Debug\net8.0-windows\RmRBC.exe";
-                var parentDir = @"C:\Users\devuser\source\repos\AldeDor\RmRBC\bin\Debug\net8.0-windows";
+                var path = EnvManager.Instance.Get("RmRBCPath", @"C:\Users\devuser\source\repos\AldeDor\RmRBC\bin\Debug\net8.0-windows\RmRBC.exe");
+                var parentDir = System.IO.Path.GetDirectoryName(path);
                 _RBProc = UnelevatedStarter.StartUnelevatedProcess(path, $"{_Ipc.Suffix}", parentDir);
                 var HellowResult = await _PostAndGetResultAsync(new
                 {
