@@ -11,7 +11,6 @@ using Xunit;
 public class AdminTests
 {
     readonly AldeDorHost _Host = AldeDorHost.Shared;
-    static readonly string _BigQuery = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorlaRia", "Symeren", "BigQuery", "symerenai", "symeren_ai");
 
     public AdminTests()
     {
@@ -25,16 +24,14 @@ public class AdminTests
         _Host.Mark();
     }
 
-    static string Table(string name) => File.Exists(Path.Combine(_BigQuery, name + ".jsonl")) ? File.ReadAllText(Path.Combine(_BigQuery, name + ".jsonl")) : "";
-
     [Fact]
     public void EnterAdminToolNoticesTheUrlsAsksForTheHubAndLogsTheLogin()
     {
-        int logins = Table("admin-log").Split('\n').Count(l => l.Contains("uid=u-admin"));
+        int logins = AldeDorHost.Table("admin-log").Split('\n').Count(l => l.Contains("uid=u-admin"));
         _Host.Post("enterAdminTool", new { from = "" });
         Assert.True(_Host.Answered($"\"Event\":\"onNoticedUrls\",\"AppSelector\":\"{_Host.Env.AppSelectorUrl}\",\"LogViewer\":\"{_Host.Env.ComposeLocalServerUri("log-viewer.html")}\",\"BqLogViewer\":\"{_Host.Env.ComposeLocalServerUri("bq-log-viewer.html")}\""));
         Assert.True(_Host.Answered("selectWebPubSubHub"));
-        Assert.True(AldeDorHost.WaitUntil(() => Table("admin-log").Split('\n').Count(l => l.Contains("uid=u-admin")) == logins + 1));
+        Assert.True(AldeDorHost.WaitUntil(() => AldeDorHost.Table("admin-log").Split('\n').Count(l => l.Contains("uid=u-admin")) == logins + 1));
 
         // 管理ツールから戻ったときはハブを聞かない
         _Host.Mark();
@@ -148,7 +145,7 @@ public class AdminTests
         var entry = new BQLogEntry { TaskId = task, Id = item.Id, Asin = "B0TEST0001", Item = item, AiAnswers = new() { new(0.0125m, 100, 20, 30) } };
         // サブアプリと同じく SdLog から共有メモリロガーを経て BigQuery app-log へ
         _ = SdLog.Info("[PriceScouterItem]", entry);
-        Assert.True(AldeDorHost.WaitUntil(() => { MemMappedLogger.Instance.FlushLogs(); return Table("app-log").Contains("B0TEST0001"); }));
+        Assert.True(AldeDorHost.WaitUntil(() => { MemMappedLogger.Instance.FlushLogs(); return AldeDorHost.Table("app-log").Contains("B0TEST0001"); }));
 
         _Host.Post("enterBqLogViewer");
         Assert.True(AldeDorHost.WaitUntil(() => _Host.OnUi(() => _Host.Form.Size) == new Size(1600, 960)));
@@ -179,7 +176,7 @@ public class AdminTests
         _Host.Post("queryBqLog", new { day = "" });
 
         // キャッシュ: BigQuery が空でも同じ日は保存したファイルから
-        File.Delete(Path.Combine(_BigQuery, "app-log.jsonl"));
+        File.Delete(AldeDorHost.Table("app-log", path: true));
         _Host.Mark();
         _Host.Post("queryBqLog", new { day, forceQuery = false });
         Assert.True(_Host.Ran("B0TEST0001"));

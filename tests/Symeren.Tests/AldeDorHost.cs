@@ -35,6 +35,17 @@ public sealed class AldeDorHost
 
     public T OnUi<T>(Func<T> f) => (T)Form.Invoke(f);
 
+    /// <summary>A table of the BigQuery stand-in (its JSON lines, or its file)</summary>
+    public static string Table(string name, bool path = false)
+    {
+        string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorlaRia", "Symeren", "BigQuery", "symerenai", "symeren_ai", name + ".jsonl");
+        return path ? file : File.Exists(file) ? File.ReadAllText(file) : "";
+    }
+
+    /// <summary>Changes a setting of the running client manager, as its settings file would</summary>
+    public static void Setting(string key, object value) =>
+        ((Newtonsoft.Json.Linq.JObject)typeof(EnvManager).GetField("_Settings", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(EnvManager.Instance))[key] = Newtonsoft.Json.Linq.JToken.FromObject(value);
+
     /// <summary>A file of the Azure Files share in the cloud stand-in's data</summary>
     public static string Share(string path) => Path.Combine(CloudData, "files", "lorlaria-fs00", path);
 

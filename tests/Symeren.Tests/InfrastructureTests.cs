@@ -11,11 +11,6 @@ using Xunit;
 public class InfrastructureTests
 {
     readonly AldeDorHost _Host = AldeDorHost.Shared;
-    static readonly string _BigQuery = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorlaRia", "Symeren", "BigQuery", "symerenai", "symeren_ai");
-    static string Table(string name) => File.Exists(Path.Combine(_BigQuery, name + ".jsonl")) ? File.ReadAllText(Path.Combine(_BigQuery, name + ".jsonl")) : "";
-
-    static void Setting(string key, object value) =>
-        ((Newtonsoft.Json.Linq.JObject)typeof(EnvManager).GetField("_Settings", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(EnvManager.Instance))[key] = Newtonsoft.Json.Linq.JToken.FromObject(value);
 
     public InfrastructureTests() => Directory.CreateDirectory(Path.Combine(AldeDorHost.CloudData, "gcs", "symeren-bucket"));
 
@@ -59,19 +54,19 @@ public class InfrastructureTests
         var before = DateTime.UtcNow.AddSeconds(-1);
         // フラッシュ上限 (120 KB) を超えると自動で送る
         for (int i = 0; i < 300; i++) logger.WriteLog($"{{\"run\":\"{run}\",\"n\":{i},\"pad\":\"{new string('x', 500)}\"}}");
-        Assert.True(AldeDorHost.WaitUntil(() => Table("app-log").Contains($"\"run\\\":\\\"{run}\\\",\\\"n\\\":0,")));
+        Assert.True(AldeDorHost.WaitUntil(() => AldeDorHost.Table("app-log").Contains($"\"run\\\":\\\"{run}\\\",\\\"n\\\":0,")));
 
         // FlushLogs と セッション終了で残りも
         logger.WriteLog($"{{\"run\":\"{run}\",\"n\":300}}");
         AldeDorHost.Call(_Host.Form, "OnSessionEnding", null, new Microsoft.Win32.SessionEndingEventArgs(Microsoft.Win32.SessionEndReasons.Logoff));
-        Assert.True(AldeDorHost.WaitUntil(() => { logger.FlushLogs(); return Table("app-log").Contains($"\\\"n\\\":300}}"); }));
+        Assert.True(AldeDorHost.WaitUntil(() => { logger.FlushLogs(); return AldeDorHost.Table("app-log").Contains($"\\\"n\\\":300}}"); }));
 
         // 同じプロセスのクライアントとしてつないでも同じバッファに書く
         logger.InitClient();
         logger.WriteLog($"{{\"run\":\"{run}\",\"n\":301}}");
-        Assert.True(AldeDorHost.WaitUntil(() => { logger.FlushLogs(); return Table("app-log").Contains($"\\\"n\\\":301}}"); }));
+        Assert.True(AldeDorHost.WaitUntil(() => { logger.FlushLogs(); return AldeDorHost.Table("app-log").Contains($"\\\"n\\\":301}}"); }));
 
-        var rows = Table("app-log").Split('\n').Where(l => l.Contains(run)).Select(l => l.ToAnonType(new { ts = DateTime.MinValue, js = "" })!).ToList();
+        var rows = AldeDorHost.Table("app-log").Split('\n').Where(l => l.Contains(run)).Select(l => l.ToAnonType(new { ts = DateTime.MinValue, js = "" })!).ToList();
         Assert.Equal(Enumerable.Range(0, 302), rows.Select(r => r.js.ToAnonType(new { n = 0 })!.n));
         Assert.All(rows, r => Assert.InRange(r.ts, before, DateTime.UtcNow.AddSeconds(1)));
     }
@@ -104,7 +99,7 @@ public class InfrastructureTests
     public async Task RemoteBrowserControllerStartsAnswersAndShutsDown()
     {
         var api = RmRBCAPI.Instance;
-        Setting("RmRBCPath", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/RmRBC/bin/Debug/net48/RmRBC.exe")));
+        AldeDorHost.Setting("RmRBCPath", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/RmRBC/bin/Debug/net48/RmRBC.exe")));
         Environment.SetEnvironmentVariable("RMRBC_IPC_DIR", _Host.Env.ConfigPath);
 
         Assert.Equal(RBCResultStatus.Ok, await api.GetReady());
@@ -126,7 +121,7 @@ public class InfrastructureTests
         Assert.True(bq.InsertObjects(new() { new("id-1", "2025-01-15T00:00:00Z", "data", (ExpandoObject)item) }));
         Assert.True(bq.InsertJson(new() { new("id-2", "2025-01-15T00:00:01Z", "info", "{\"k\":\"v\"}") }));
         Assert.True(bq.InsertDevelopLog(new() { new { dev = "line" } }));
-        Assert.Contains("{\\\"dev\\\":\\\"line\\\"}", Table("develop-log"));
+        Assert.Contains("{\\\"dev\\\":\\\"line\\\"}", AldeDorHost.Table("develop-log"));
         var found = bq.QueryObjectsByAsin("B0HELPER01")!;
         Assert.Contains(found, d => ((IDictionary<string, object>)d).ContainsKey("amazon") && d.amazon.Asin == "B0HELPER01");
         Assert.Null(bq.QueryObjectsByAsin("not-an-asin"));

@@ -146,13 +146,12 @@ public class LaunchTests
         Thread.Sleep(1000);
         Assert.DoesNotContain(_Host.Scripts, s => s.Contains("#admin-tool"));
 
-        var settings = (Newtonsoft.Json.Linq.JObject)typeof(EnvManager).GetField("_Settings", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(EnvManager.Instance);
-        settings["IsAdmin"] = true;
+        AldeDorHost.Setting("IsAdmin", true);
         try
         {
             _Host.Post("appSelectorOpened");
             Assert.True(_Host.Ran("document.querySelector(\"#admin-tool\").className = \"\";"));
         }
-        finally { settings.Remove("IsAdmin"); }
+        finally { AldeDorHost.Setting("IsAdmin", false); }
     }
 }
