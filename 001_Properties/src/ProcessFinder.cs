@@ -10,7 +10,7 @@ namespace SymerenInstaller
     {
         public static Process[] GetProcessesByName(string name) =>
             Type.GetType("Mono.Runtime") == null ? Process.GetProcessesByName(name)
-                : Process.GetProcesses().Where(p => p.ProcessName == name || _ExeName(p.Id) == name).ToArray();
+                : Process.GetProcesses().Where(p => _ExeName(p.Id) == name).ToArray();
 
         static string? _ExeName(int pid)
         {
