@@ -9,6 +9,20 @@ using Microsoft.Web.WebView2.WinForms;
 /// page messages go in through the WebView2 stand-in. One form a process, as in the program.</summary>
 public sealed class AldeDorHost
 {
+    /// <summary>The UI tests run one after another; after the last, the client manager ends on its own thread
+    /// (its tray icon disposed there: Mono's finalizer cannot after the display is gone).</summary>
+    [CollectionDefinition("ui")]
+    public class UiCollection : ICollectionFixture<UiCollection>, IDisposable
+    {
+        public void Dispose()
+        {
+            if (!_Shared.IsValueCreated) return;
+            var host = _Shared.Value;
+            host.OnUi(() => { Ui.Field<NotifyIcon>(host.Form, "_TrayIcon").Dispose(); Application.ExitThread(); return 0; });
+            host._Thread.Join(10000);
+        }
+    }
+
     static readonly Lazy<AldeDorHost> _Shared = new(() => new AldeDorHost());
     public static AldeDorHost Shared => _Shared.Value;
 
