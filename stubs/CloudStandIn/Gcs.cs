@@ -11,10 +11,8 @@
 //        -> 200, Location: session URI (the same path with &upload_id=)
 //   PUT  <session URI>  bytes, Content-Range "bytes A-B/T", "bytes A-B/*" or "bytes */T" (none: the whole object)
 //        -> 308 + Range: bytes=0-N while incomplete | 200 object resource once T bytes are in
-//   POST /upload/storage/v1/b/{bucket}/o?uploadType=media&name=    body = bytes -> 200 object resource
 //   GET  /storage/v1/b/{bucket}/o/{object}                          object resource | 404
-//   GET  /storage/v1/b/{bucket}/o/{object}?alt=media, /download/storage/v1/b/{bucket}/o/{object}?alt=media
-//        -> the bytes (Range -> 206), x-goog-hash: crc32c=..,md5=.. | 404
+//   GET  /storage/v1/b/{bucket}/o/{object}?alt=media                -> the bytes, x-goog-hash: crc32c=..,md5=.. | 404
 // Object {name} (URL-encoded, '/' as %2F) is the file <data>/gcs/<bucket>/<name>, its '/' making folders; a bucket is a folder
 // there, and one that is missing answers 404 like a bucket that does not exist. An upload's content type is kept in
 // <data>/gcs/.meta/<bucket>/<name>; generation = last write time in microseconds; md5Hash and crc32c come from the bytes.
@@ -58,15 +56,7 @@ static class Gcs
             var req = ctx.Request;
             if (Denied(ctx) is { } denied) return denied;
             string uploadType = req.Query["uploadType"].ToString(), name = req.Query["name"].ToString();
-            if (uploadType == "media")
-            {
-                if (ObjectFile(root, bucket, name) is not { } target) return Error(400, "Invalid object name.", "invalid");
-                if (!Directory.Exists(Path.Combine(root, bucket))) return Error(404, "The specified bucket does not exist.", "notFound");
-                var s = new Session(bucket, name, req.ContentType ?? "application/octet-stream", Path.Combine(Directory.CreateDirectory(uploads).FullName, Guid.NewGuid().ToString("N")));
-                await using (var fs = File.Create(s.Staged)) await Body(req).CopyToAsync(fs);
-                return await Complete(ctx, root, meta, s);
-            }
-            if (uploadType != "resumable") return Error(400, $"Upload type '{uploadType}' is not supported here (resumable, media).", "invalid");
+            if (uploadType != "resumable") return Error(400, $"Upload type '{uploadType}' is not supported here (resumable).", "invalid");
             JsonNode? resource = null;
             try { resource = await JsonNode.ParseAsync(Body(req)); } catch (Exception e) when (e is JsonException or InvalidDataException) { }
             if (name.Length == 0) name = resource?["name"]?.GetValue<string>() ?? "";
@@ -116,30 +106,25 @@ static class Gcs
             return Results.StatusCode(308);
         });
 
-        app.MapGet("/storage/v1/b/{bucket}/o/{**name}", (HttpContext ctx, string bucket) => Get(ctx, root, meta, bucket, 6));
-        app.MapGet("/download/storage/v1/b/{bucket}/o/{**name}", (HttpContext ctx, string bucket) => Get(ctx, root, meta, bucket, 7));
+        app.MapGet("/storage/v1/b/{bucket}/o/{**name}", (HttpContext ctx, string bucket) => Get(ctx, root, meta, bucket));
     }
 
-    // GET the object resource, or its bytes (alt=media; always under /download); the object name is read undecoded from
-    // the request target (what follows its first `skip` slashes) so that %2F and %25 come through exactly
-    static async Task<IResult> Get(HttpContext ctx, string root, string meta, string bucket, int skip)
+    // GET the object resource, or its bytes (alt=media); the object name is read undecoded from the request target
+    // (what follows its first 6 slashes) so that %2F and %25 come through exactly
+    static async Task<IResult> Get(HttpContext ctx, string root, string meta, string bucket)
     {
+        const int skip = 6;
         if (Denied(ctx) is { } denied) return denied;
         var raw = ctx.Features.Get<IHttpRequestFeature>()!.RawTarget.Split('?')[0].Split('/', skip + 1);
         var name = raw.Length > skip ? Uri.UnescapeDataString(raw[skip]) : "";
         if (ObjectFile(root, bucket, name) is not { } file) return Error(400, "Invalid object name.", "invalid");
         if (!Directory.Exists(Path.Combine(root, bucket))) return Error(404, "The specified bucket does not exist.", "notFound");
-        var gen = ctx.Request.Query["generation"].ToString();
-        if (!File.Exists(file) || gen.Length > 0 && gen != Generation(new FileInfo(file)))
-            return Error(404, $"No such object: {bucket}/{name}", "notFound");
-        if (skip == 6 && ctx.Request.Query["alt"] != "media") return Results.Json(await Resource(ctx.Request, root, meta, bucket, name));
+        if (!File.Exists(file)) return Error(404, $"No such object: {bucket}/{name}", "notFound");
+        if (ctx.Request.Query["alt"] != "media") return Results.Json(await Resource(ctx.Request, root, meta, bucket, name));
         var info = new FileInfo(file);
         var (md5, crc) = await Hashes(file);
         ctx.Response.Headers["x-goog-hash"] = $"crc32c={crc},md5={md5}";
-        ctx.Response.Headers["x-goog-generation"] = Generation(info);
-        ctx.Response.Headers["x-goog-metageneration"] = "1";
-        ctx.Response.Headers["x-goog-stored-content-length"] = info.Length.ToString();
-        return Results.File(info.FullName, ContentType(meta, bucket, name), enableRangeProcessing: true);
+        return Results.File(info.FullName, ContentType(meta, bucket, name));
     }
 
     // the staged bytes of an upload become the object (replacing any previous one); answers its resource
@@ -167,11 +152,11 @@ static class Gcs
         return new JsonObject
         {
             ["kind"] = "storage#object", ["id"] = $"{bucket}/{name}/{gen}", ["selfLink"] = $"{host}/storage/v1/{path}",
-            ["mediaLink"] = $"{host}/download/storage/v1/{path}?generation={gen}&alt=media",
+            ["mediaLink"] = $"{host}/storage/v1/{path}?alt=media",
             ["name"] = name, ["bucket"] = bucket, ["generation"] = gen, ["metageneration"] = "1",
             ["contentType"] = ContentType(meta, bucket, name), ["storageClass"] = "STANDARD", ["size"] = info.Length.ToString(),
             ["md5Hash"] = md5, ["crc32c"] = crc, ["etag"] = Convert.ToBase64String(BitConverter.GetBytes(long.Parse(gen))).TrimEnd('='),
-            ["timeCreated"] = time, ["updated"] = time, ["timeStorageClassUpdated"] = time,
+            ["timeCreated"] = time, ["updated"] = time,
         };
     }
 

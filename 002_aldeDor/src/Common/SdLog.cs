@@ -18,7 +18,6 @@ namespace Common
         public static Task Info(string msg, ConsoleColor color = ConsoleColor.Gray) => _Write("info", msg, null, color);
         public static Task Info(string msg, object data, ConsoleColor color = ConsoleColor.Gray) => _Write("info", msg, data, color);
         public static Task Debug(string msg, ConsoleColor color = ConsoleColor.DarkGray) => _Write("debug", msg, null, color);
-        public static Task Debug(string msg, object data, ConsoleColor color = ConsoleColor.DarkGray) => _Write("debug", msg, data, color);
 
         private static Task _Write(string level, string msg, object? data, ConsoleColor color)
         {
