@@ -54,7 +54,7 @@ public class SymerenInstaller : Form
             MessageBox.Show("せど楽クライアントマネージャが起動中です。強制終了を試みます。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
             Process p = processes[0];
             p.Kill();
-            if (!p.WaitForExit(10000) /* ms */)
+            if (!ProcessFinder.WaitForExit(p, 10000) /* ms */)
             {
                 MessageBox.Show("せど楽クライアントマネージャを終了できませんでした。手動で終了してください。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 button1.Enabled = true;

@@ -45,8 +45,11 @@ public class InstallerTests : IDisposable
         try
         {
             Assert.True(WaitWindow("Instance Running"), "the second installer shows its warning");
-            Process.Start("xdotool", "search --name \"Instance Running\" windowfocus --sync key Return")!.WaitForExit();
-            Assert.True(second.WaitForExit(10000));
+            // 見えてから Return を、2 つ目が終わるまで送る
+            for (int i = 0; i < 20 && !second.WaitForExit(500); i++)
+                using (var key = Process.Start("xdotool", "search --onlyvisible --name \"Instance Running\" windowfocus --sync key Return")!)
+                    if (!key.WaitForExit(5000)) key.Kill();
+            Assert.True(second.HasExited);
             Assert.False(first.HasExited);
         }
         finally
@@ -60,10 +63,30 @@ public class InstallerTests : IDisposable
     {
         for (int i = 0; i < 40; i++, Thread.Sleep(250))
         {
-            using var p = Process.Start(new ProcessStartInfo("xdotool", $"search --name \"{name}\"") { RedirectStandardOutput = true, UseShellExecute = false })!;
+            using var p = Process.Start(new ProcessStartInfo("xdotool", $"search --onlyvisible --name \"{name}\"") { RedirectStandardOutput = true, UseShellExecute = false })!;
             if (p.StandardOutput.ReadToEnd().Trim().Length > 0) return true;
         }
         return false;
+    }
+
+    [Fact]
+    public void InstallStopsARunningClientManagerThenAsksForTheFolder()
+    {
+        // 利用者が起動したように、このプロセスの子ではない AldeDor.exe
+        string dir = Path.GetDirectoryName(typeof(AldeDor.CMForm).Assembly.Location)!;
+        using var shell = Process.Start(new ProcessStartInfo("sh", "-c \"mono AldeDor.exe & echo $!; wait\"") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true })!;
+        int pid = int.Parse(shell.StandardOutput.ReadLine());
+        try
+        {
+            Assert.True(AldeDorHost.WaitUntil(() => File.ReadAllText($"/proc/{pid}/cmdline").Contains("AldeDor.exe")));
+            var texts = Ui.Run(new Installer(), f => { Click(f); f.Close(); }, Ui.Answer("OK"), Ui.Answer("Cancel"));
+            Assert.Equal(new[] { "せど楽クライアントマネージャが起動中です。強制終了を試みます。", "Browse For Folder" }, texts);
+            Assert.True(shell.WaitForExit(1000), "AldeDor.exe has ended");
+        }
+        finally
+        {
+            if (!shell.HasExited) Process.GetProcessById(pid).Kill();
+        }
     }
 
     [Fact]
