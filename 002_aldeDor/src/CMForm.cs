@@ -102,6 +102,8 @@ namespace AldeDor
             {
                 components.Dispose();
             }
+            // トレイアイコンを残さない (Mono の Application.Exit は FormClosed を出さずに Dispose だけする)
+            if (disposing) _TrayIcon?.Dispose();
             base.Dispose(disposing);
         }
 

@@ -31,7 +31,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 try { (CoreWebView2 ?? throw new InvalidOperationException("CoreWebView2 is not initialized")).PostPageMessage(_input.Text); }
                 catch (Exception ex) { AppendLog("ERR " + ex.Message); }
             };
-            var bar = new Panel { Dock = DockStyle.Top, Height = post.Height };
+            var bar = new Panel { Dock = DockStyle.Top, Height = post.Height, MinimumSize = new Size(0, post.Height) }; // the form's scaling may not make it smaller than the caption
             bar.Controls.Add(_input);
             bar.Controls.Add(post);
             Controls.Add(_log);   // added first, so it fills what the bar leaves

@@ -85,6 +85,8 @@ public class AdminTests
         Assert.Contains("SCMgr - 2025-01-15T00:00:00Z", body);
         Assert.Contains("20250115 09:10:04.000JST(Lv:3) [SCMgr] <span style=\\\"background-color: yellow; font-weight: bold;\\\">quota</span> exceeded", body);
         Assert.DoesNotContain("CLILOG", body);
+        // 同じ秒の行もミリ秒で新しい順
+        Assert.InRange(body.IndexOf("20250115 09:10:03.234JST"), 0, body.IndexOf("20250115 09:10:03.123JST"));
 
         // 表示フィルタ: 語を含む行だけ; syslog: [ で始まらない行も
         _Host.Mark();
@@ -191,10 +193,14 @@ public class AdminTests
     {
         CsHelper.Print("hello admin", ConsoleColor.Red);
         _ = SdLog.Warn("sdlog line");
+        CsHelper.Print("a && {\"cmd\":'x'}");
         CsHelper.ShowLog(true);
-        Assert.True(_Host.Ran("pel.textContent = 'hello admin';"));
+        Assert.True(_Host.Ran("pel.textContent = \"hello admin\";"));
         Assert.True(_Host.Ran("pel.style.color = 'red';"));
-        Assert.True(_Host.Ran("pel.textContent = 'sdlog line';"));
+        Assert.True(_Host.Ran("pel.textContent = \"sdlog line\";"));
+        // 一度だけ JavaScript の文字列に; 同じページで何度でも動くようにブロックの中で
+        Assert.True(_Host.Ran("pel.textContent = \"a && {\\\"cmd\\\":'x'}\";"));
+        Assert.All(_Host.Scripts.Where(js => js.Contains("logbox")), js => Assert.Matches(@"^\{[\s\S]*\}$", js));
         Assert.True(_Host.Ran("document.querySelector(\"#fukidashi\").className = \"fukidashi visible\";"));
 
         _Host.Post("launchApp", new { app = "MK2" });
@@ -207,32 +213,31 @@ public class AdminTests
     }
 
     [Fact]
-    public void SymerenAIPackRunsThePackageScriptForAnAdminOnly()
+    public void SymerenAIPackBuildsTheReleaseZipForAnAdminOnly()
     {
         string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pack-" + Guid.NewGuid())).FullName;
-        File.WriteAllText(Path.Combine(dir, "package.csx"), "var a = JsonConvert.DeserializeObject<Dictionary<string, string>>((string)Arg); File.WriteAllText(\"packed.txt\", a[\"verPath\"]); return 1;");
-        string good = Path.Combine(dir, "pack.json"), bad = Path.Combine(dir, "bad.json");
-        File.WriteAllText(good, new { appPath = "a", csPath = "c", jsPath = "j", verPath = "v1" }.ToJson());
+        Directory.CreateDirectory(Path.Combine(dir, "app", "lib"));
+        Directory.CreateDirectory(Path.Combine(dir, "js"));
+        foreach (var f in new[] { "app/SymerenAI.exe", "app/lib/a.dll", "setup.csx", "js/index.html" }) File.WriteAllText(Path.Combine(dir, f), f);
+        File.WriteAllText(Path.Combine(dir, "ver.txt"), "1.2.3\n");
+        string good = Path.Combine(dir, "pack.json"), bad = Path.Combine(dir, "bad.json"), zip = Path.Combine(dir, "1_2_3.zip");
+        File.WriteAllText(good, new { appPath = Path.Combine(dir, "app"), csPath = Path.Combine(dir, "setup.csx"), jsPath = Path.Combine(dir, "js"), verPath = Path.Combine(dir, "ver.txt") }.ToJson());
         File.WriteAllText(bad, new { appPath = "a" }.ToJson());
         var texts = new List<string>();
-        string cwd = Environment.CurrentDirectory;
-        Environment.CurrentDirectory = dir;
-        try
+        using (Ui.AnswerOn(_Host.Form, texts, Ui.File(good), Ui.File(bad), Ui.Answer("OK"), Ui.Answer("OK")))
         {
-            using (Ui.AnswerOn(_Host.Form, texts, Ui.File(good), Ui.File(bad), Ui.Answer("OK"), Ui.Answer("OK")))
-            {
-                _Host.Post("openSymerenAIPack");
-                Assert.True(AldeDorHost.WaitUntil(() => File.Exists(Path.Combine(dir, "packed.txt"))));
-                _Host.Post("openSymerenAIPack");
-                Assert.True(AldeDorHost.WaitUntil(() => { lock (texts) return texts.Contains("Invalid JSON file format."); }));
+            _Host.Post("openSymerenAIPack");
+            Assert.True(_Host.Ran($"[package] {zip} (version 1.2.3)"));
+            _Host.Post("openSymerenAIPack");
+            Assert.True(AldeDorHost.WaitUntil(() => { lock (texts) return texts.Contains("Invalid JSON file format."); }));
 
-                var configs = Ui.Field<Dictionary<string, AppConfig>>(_Host.Form, "_AppConfig");
-                configs.Remove("ADMIN");
-                _Host.Post("openSymerenAIPack");
-                Assert.True(AldeDorHost.WaitUntil(() => { lock (texts) return texts.Contains("管理者権限がありません."); }));
-            }
+            var configs = Ui.Field<Dictionary<string, AppConfig>>(_Host.Form, "_AppConfig");
+            configs.Remove("ADMIN");
+            _Host.Post("openSymerenAIPack");
+            Assert.True(AldeDorHost.WaitUntil(() => { lock (texts) return texts.Contains("管理者権限がありません."); }));
         }
-        finally { Environment.CurrentDirectory = cwd; }
-        Assert.Equal("v1", File.ReadAllText(Path.Combine(dir, "packed.txt")));
+        using var entries = System.IO.Compression.ZipFile.OpenRead(zip);
+        Assert.Equal(new[] { "SymerenAI.exe", "install.csx", "lib/a.dll", "www/index.html" }, entries.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
+        Assert.Equal("setup.csx", new StreamReader(entries.GetEntry("install.csx")!.Open()).ReadToEnd());
     }
 }

@@ -9,8 +9,8 @@ using Microsoft.Web.WebView2.WinForms;
 /// page messages go in through the WebView2 stand-in. One form a process, as in the program.</summary>
 public sealed class AldeDorHost
 {
-    /// <summary>The UI tests run one after another; after the last, the client manager ends on its own thread
-    /// (its tray icon disposed there: Mono's finalizer cannot after the display is gone).</summary>
+    /// <summary>The UI tests run one after another; after the last, the client manager ends by its tray menu's 終了
+    /// (a tray icon left to Mono's finalizer would crash the run once the display is gone).</summary>
     [CollectionDefinition("ui")]
     public class UiCollection : ICollectionFixture<UiCollection>, IDisposable
     {
@@ -18,7 +18,7 @@ public sealed class AldeDorHost
         {
             if (!_Shared.IsValueCreated) return;
             var host = _Shared.Value;
-            host.OnUi(() => { Ui.Field<NotifyIcon>(host.Form, "_TrayIcon").Dispose(); Application.ExitThread(); return 0; });
+            host.OnUi(() => { Ui.Field<ContextMenuStrip>(host.Form, "_ContextMenu").Items[0].PerformClick(); return 0; });
             host._Thread.Join(10000);
         }
     }

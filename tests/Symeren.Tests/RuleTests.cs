@@ -110,6 +110,18 @@ public class RuleTests
     }
 
     [Fact]
+    public void FromCopiesReadablePropertiesAndFilterPropStringKeepsToItsFields()
+    {
+        var m = MarketItemInfo.From(new { Name = "x", Price = "980", Jan = "49" });
+        Equal(("x", 980m, "49"), (m.Name, m.Price, m["Jan"]));
+        var copy = MarketItemInfo.From(m);
+        Equal((m.Id, "x", "49"), (copy.Id, copy.Name, copy["Jan"]));
+        m.Url = "xyz";
+        Equal(new[] { "Url", "Name" }, m.FilterPropString(v => v.Contains("x")).Select(kv => kv.Key));
+        Equal(new[] { "Name" }, m.FilterPropString(v => v.Contains("x"), "Name").Select(kv => kv.Key));
+    }
+
+    [Fact]
     public void MergeFromAppendsHistoryAndSkipsIdModelNullUnknownAndEmpty()
     {
         var m = new MarketItemInfo { History = "R", Name = "old", SiteName = "site", Url = "u" }; var id = m.Id;
@@ -139,6 +151,8 @@ public class RuleTests
         False(b.Compare(b, Item("Jan", " ,3"))); False(b.CheckFilterPass('C')); // blanks never match
         var i = Item("Isbn10", "400000000x");
         True(i.Compare(i, Item("Isbn10", "400000000X")));
+        var s = Item("Asin", "B00TEST123");
+        True(s.Compare(s, Item("ASIN", "b00test123"))); Equal("B00TEST123", s["asin"]);
     }
 
     [Fact]

@@ -339,10 +339,10 @@ namespace AldeDor
             {
                 return;
             }
-            message = JSE(message ?? "").Trim('"')!;
+            message = JE(message ?? "");
             string backgroundclr = ToCssColor(fore, false);
             string sc = @$"pel.scrollIntoView({{ behavior: 'smooth', block: 'end' }});";
-            string js = @$"const tel = document.getElementById('logbox');
+            string js = @$"{{ const tel = document.getElementById('logbox');
                 if (tel) {{
                     const pss = tel.getElementsByTagName('pre');
                     if (pss.length >= 30) {{
@@ -350,11 +350,11 @@ namespace AldeDor
                     }}
                     const pel = document.createElement('pre');
                     pel.className = 'line';
-                    pel.textContent = '{message}';
+                    pel.textContent = {message};
                     pel.style.color = '{backgroundclr}';
                     tel.appendChild(pel);
                     {sc}
-                }}";
+                }} }}";
             var r = new global::App.DynamicJSProxy(js, JsInvoker);
             await r.InvokeJavaScriptAsync();
         }

@@ -104,7 +104,7 @@ namespace Common.DataTypes
 			var info = new MarketItemInfo();
 			foreach (var prop in props)
 			{
-				if (!prop.CanRead || !prop.CanWrite) continue;
+				if (!prop.CanRead || prop.GetIndexParameters().Length > 0) continue;
 
 				var value = prop.GetValue(item);
 				if (value == null) continue;
@@ -396,6 +396,7 @@ namespace Common.DataTypes
 			foreach (var prop in this.GetType().GetProperties())
 			{
 				if (prop.PropertyType != typeof(string)) continue;
+				if (fields.Length > 0 && !fields.Contains(prop.Name)) continue;
 
 				var value = prop.GetValue(this) as string;
 				if (value != null && filter(value))
@@ -441,9 +442,10 @@ namespace Common.DataTypes
 			get
 			{
 				var type = this.GetType();
-				if (type.GetProperties().Any(p => p.Name == key))
+				var propInfo = type.GetProperties().FirstOrDefault(p => p.Name.ToLower() == key.ToLower());
+				if (propInfo != null)
 				{
-					return type.GetProperty(key).GetValue(this);
+					return propInfo.GetValue(this);
 				}
 				else
 				{
@@ -632,7 +634,7 @@ namespace Common.DataTypes
 				}
 			}
 
-			if (_Left["Asin"] != null && _Right["Asin"] != null)
+			if (!string.IsNullOrEmpty(_Left["Asin"]?.ToString()) && !string.IsNullOrEmpty(_Right["Asin"]?.ToString()))
 			{
 				if (string.Equals(_Left["Asin"].ToString(), _Right["Asin"].ToString(), StringComparison.OrdinalIgnoreCase))
 				{

@@ -136,7 +136,7 @@ public partial class CMForm : Form
                 var rows = table?["rows"] as JArray;        // 行の実体（配列の配列）
 
                 LogEntries = rows?.Select(row => new CMForm.LogEntry(
-                                DateTime.Parse(row[0]?.ToString() ?? ""),
+                                row[0].ToObject<DateTime>(),
                                 row[1]?.ToString() ?? "",
                                 row[2]?.ToString() ?? "",
                                 int.TryParse(row[3]?.ToString(), out int s) ? s : 0,
@@ -252,7 +252,7 @@ public partial class CMForm : Form
                 var rows = table?["rows"] as JArray;        // 行の実体（配列の配列）
 
                 LogEntries = rows?.Select(row => new CMForm.LogEntry(
-                                DateTime.Parse(row[0]?.ToString() ?? ""),
+                                row[0].ToObject<DateTime>(),
                                 row[1]?.ToString() ?? "",
                                 row[2]?.ToString() ?? "",
                                 int.TryParse(row[3]?.ToString(), out int s) ? s : 0,

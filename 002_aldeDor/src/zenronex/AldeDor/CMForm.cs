@@ -80,7 +80,7 @@ public partial class CMForm : Form
                 }
 
                 // package.csxを実行
-                await CsScript.RunScriptAsync("package.csx", jsonData.ToJson());
+                await CsScript.RunScriptAsync(Path.Combine(AppContext.BaseDirectory, "package.csx"), jsonData.ToJson());
             }
             catch (Exception ex)
             {
