@@ -4,7 +4,8 @@ using Xunit;
 using Installer = SymerenInstaller.SymerenInstaller;
 using SymerenInstaller;
 
-[Collection("ui")]
+// Mono's WinForms is not safe with forms on two threads at once: the installer's forms never run beside the client manager's
+[Collection("installer")]
 public class InstallerTests : IDisposable
 {
     const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
