@@ -18,8 +18,14 @@ public sealed class AldeDorHost
         {
             if (!_Shared.IsValueCreated) return;
             var host = _Shared.Value;
-            host.OnUi(() => { Ui.Field<ContextMenuStrip>(host.Form, "_ContextMenu").Items[0].PerformClick(); return 0; });
-            host._Thread.Join(10000);
+            bool trayGone = false;
+            host.OnUi(() =>
+            {
+                Ui.Field<NotifyIcon>(host.Form, "_TrayIcon").Disposed += (s, e) => trayGone = true;
+                Ui.Field<ContextMenuStrip>(host.Form, "_ContextMenu").Items[0].PerformClick();
+                return 0;
+            });
+            Assert.True(host._Thread.Join(10000) && trayGone, "終了 ends the client manager and takes its tray icon away");
         }
     }
 
