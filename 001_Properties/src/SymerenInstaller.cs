@@ -116,7 +116,7 @@ public class SymerenInstaller : Form
                         string? vcMatch = Assembly.GetExecutingAssembly()
                             .GetManifestResourceNames()
                             .Where(r => r.Contains("VC_redist.x64"))
-                            .First();
+                            .FirstOrDefault();
                         if (vcMatch == null)
                         {
                             MessageBox.Show("このインストーラーは不正です。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -150,7 +150,7 @@ public class SymerenInstaller : Form
                 string? match = Assembly.GetExecutingAssembly()
                     .GetManifestResourceNames()
                     .Where(r => r.Contains("Symeren.msi"))
-                    .First();
+                    .FirstOrDefault();
                 if (match == null)
                 {
                     MessageBox.Show("このインストーラーは不正です。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -184,6 +184,7 @@ public class SymerenInstaller : Form
                         UseShellExecute = true,
                     };
                     proc.EnableRaisingEvents = true;
+                    proc.SynchronizingObject = this; // 終了イベントは UI スレッドで
 
                     // 終了イベントを登録
                     proc.Exited += _InstallerExit;
@@ -198,6 +199,7 @@ public class SymerenInstaller : Form
 
     void _InstallerExit(object sender, EventArgs eventArgs)
     {
+        if (_MsiFailed((Process)sender, "インストール")) return;
         if (!string.IsNullOrEmpty(_InstalledPath))
         {
             _RegisterInstalledPath(_InstalledPath);
@@ -253,7 +255,7 @@ public class SymerenInstaller : Form
         string? match = Assembly.GetExecutingAssembly()
             .GetManifestResourceNames()
             .Where(r => r.Contains("Symeren.msi"))
-            .First();
+            .FirstOrDefault();
         if (match == null)
         {
             MessageBox.Show("このインストーラーは不正です。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -290,6 +292,7 @@ public class SymerenInstaller : Form
             msiOld.EnableRaisingEvents = true; // 明示的に有効化
             msiOld.Start();
             msiOld.WaitForExit(); // ブロッキング処理
+            if (_MsiFailed(msiOld, "前バージョンのアンインストール")) return;
 
             // [2] せど楽の更新
             Process msiNew = new Process();
@@ -302,6 +305,7 @@ public class SymerenInstaller : Form
             msiNew.EnableRaisingEvents = true; // 明示的に有効化
             msiNew.Start();
             msiNew.WaitForExit(); // ブロッキング処理
+            if (_MsiFailed(msiNew, "インストール")) return;
 
             // [3] 念のためインストール先をwriteしてから終了
             _RegisterInstalledPath(_InstalledPath);
@@ -309,6 +313,17 @@ public class SymerenInstaller : Form
             MessageBox.Show("インストールが完了しました。", "完了", MessageBoxButtons.OK, MessageBoxIcon.Information);
             Close();
         }
+    }
+
+    /// <summary>
+    /// msiexec が失敗・キャンセルで終わったら知らせてボタンを戻す (0 と 3010 (要再起動) が成功)
+    /// </summary>
+    bool _MsiFailed(Process msi, string what)
+    {
+        if (msi.ExitCode == 0 || msi.ExitCode == 3010) return false;
+        MessageBox.Show($"{what}に失敗しました。(終了コード {msi.ExitCode})", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        button1.Enabled = true;
+        return true;
     }
 
     /// <summary>
@@ -478,13 +493,12 @@ public static class CredentialManager
         };
 
         bool result = CredWrite(ref credential, 0);
+        int error = Marshal.GetLastWin32Error();
+        Marshal.FreeCoTaskMem(passwordBlob); // 失敗しても解放する
         if (!result)
         {
-            int error = Marshal.GetLastWin32Error();
             throw new Exception($"Failed to save credential. Error code: {error}");
         }
-
-        Marshal.FreeCoTaskMem(passwordBlob);
     }
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -640,13 +654,12 @@ public static class CredentialManager
             };
 
             bool result = CredWrite(ref credential, 0);
+            int error = Marshal.GetLastWin32Error();
+            Marshal.FreeCoTaskMem(passwordBlob); // 失敗しても解放する
             if (!result)
             {
-                int error = Marshal.GetLastWin32Error();
                 throw new Exception($"Failed to save credential. Error code: {error}");
             }
-
-            Marshal.FreeCoTaskMem(passwordBlob);
 
         }
         catch (Exception ex)

@@ -143,6 +143,37 @@ public class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void AFailedOrCancelledMsiIsReportedAndRecordsNothing()
+    {
+        Environment.SetEnvironmentVariable("MSIEXEC_EXIT", "87"); // msiexec の失敗 (引数の誤り)
+        try
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(_Home, "Symeren")).FullName;
+            bool enabled = false;
+            var form = new Installer();
+            // 失敗の知らせに答えたあとでボタンを見て閉じる
+            var closeAfter = Ui.Answer("OK", () => Task.Delay(500).ContinueWith(_ => form.BeginInvoke(new Action(() => { enabled = Ui.Field<Button>(form, "button1").Enabled; form.Close(); }))));
+            var texts = Ui.Run(form, Click, Ui.Folder(folder), Ui.Answer("OK"), closeAfter);
+            Assert.Equal("インストールに失敗しました。(終了コード 87)", texts.Last());
+            Assert.True(enabled);
+            Assert.Null(InstallLocation());
+
+            // 上書き: 前バージョンのアンインストールが失敗したら入れない
+            Registry.LocalMachine.CreateSubKey(Uninstall + "{8507DC20-65BB-4A04-ADA9-A106B77AECD4}")!.Close();
+            string desktop = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop)).FullName;
+            File.WriteAllText(Path.Combine(desktop, "AldeDor.exe"), "");
+            File.Delete(_MsiLog);
+            enabled = false;
+            texts = Ui.Run(new Installer(), f => { Click(f); enabled = Ui.Field<Button>(f, "button1").Enabled; f.Close(); }, Ui.Answer("OK"), Ui.Answer("OK"), Ui.Answer("OK"), Ui.Answer("OK"));
+            Assert.Equal("前バージョンのアンインストールに失敗しました。(終了コード 87)", texts.Last());
+            Assert.Equal(new[] { "/x {8507DC20-65BB-4A04-ADA9-A106B77AECD4} /quiet /norestart" }, File.ReadAllLines(_MsiLog));
+            Assert.True(enabled);
+            Assert.Null(InstallLocation());
+        }
+        finally { Environment.SetEnvironmentVariable("MSIEXEC_EXIT", null); }
+    }
+
+    [Fact]
     public void CredentialsRoundTripThroughTheStore()
     {
         CredentialManager.SetPwd("u1", "pässword");
