@@ -25,7 +25,7 @@ namespace AldeDor
 
 
         /// <summary>[WEBビュー--Message受信機能]</summary>
-        private void _BrowserMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs args)
+        private async void _BrowserMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs args)
         {
             #region //WVCallbacksの初期化
             // Webビューからの受け渡し関数定義
@@ -78,7 +78,7 @@ namespace AldeDor
                       ? JsonConvert.SerializeObject(envelope.payload)
                       : string.Empty;
 
-                    Task.Run(() => WVCallbacks[(string)functionName]((string)payloadJson));
+                    await Task.Run(() => WVCallbacks[(string)functionName]((string)payloadJson)); // 例外は下の catch で記録する
                 }
                 catch (Exception ex)
                 {
@@ -178,12 +178,13 @@ namespace AldeDor
                 return;
 
             }
-            byte[] tmpHashBytes = new Rfc2898DeriveBytes(
+            using var kdf = new Rfc2898DeriveBytes(
                        password: tmpAns.pwd,
                        salt: saltBytes,//rfc生成では[16]固定らしい
                        iterations: 100_000,
                        hashAlgorithm: HashAlgorithmName.SHA256
-                   ).GetBytes(32);
+                   );
+            byte[] tmpHashBytes = kdf.GetBytes(32);
             var reObj = new
             {
                 type = "registerUser",
@@ -229,12 +230,13 @@ namespace AldeDor
                 }.ToJson());
                 return;
             }
-            byte[] tmpHashBytes = new Rfc2898DeriveBytes(
+            using var kdf = new Rfc2898DeriveBytes(
                         password: tmpAns.pwd,
                         salt: Convert.FromBase64String(tmpAns.salt),//rfc生成では[16]固定らしい
                        iterations: 100_000,
                        hashAlgorithm: HashAlgorithmName.SHA256
-                   ).GetBytes(32);
+                   );
+            byte[] tmpHashBytes = kdf.GetBytes(32);
             var jwtHandler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler();
             var tokenDescriptor = new Microsoft.IdentityModel.Tokens.SecurityTokenDescriptor
             {

@@ -44,6 +44,10 @@ public class AdminTests
     [Fact]
     public async Task WebPubSubConnectsRecordsPongsShowsLogLinksAndSends()
     {
+        // つながらないハブでも選んだ処理は戻る
+        Assert.True(Task.Run(() => WebPubSubManager.Instance.Init("u-admin", "Endpoint=http://127.0.0.1:1;AccessKey=a2V5;Version=1.0;", "symerenagent")).Wait(20000));
+        Assert.False(WebPubSubManager.Instance.IsConnected);
+
         string etcd = File.ReadAllText(AldeDorHost.Share("GlobalSettings/etcd.json"));
         var hub = new WebPubSubServiceClient(etcd.ToAnonType(new { AzureWebPubSub = "" })!.AzureWebPubSub, "symerenagent");
         using var other = new ClientWebSocket();
@@ -58,8 +62,9 @@ public class AdminTests
         hub.SendToUser("u-admin", new { cmd = "pong", from = "other", to = "u-admin", id = p.id, mid = "m-other" }.ToJson());
         Assert.True(AldeDorHost.WaitUntil(() => WebPubSubManager.Instance.ActiveConnections().Contains("other")));
 
-        hub.SendToUser("u-admin", new { cmd = "log-url-notify", from = "other", url = "http://127.0.0.1/log.zip" }.ToJson());
+        hub.SendToUser("u-admin", new { cmd = "log-url-notify", from = "other", url = "http://127.0.0.1/log.zip?a=1&b=2" }.ToJson());
         Assert.True(_Host.Ran("download log zip from user id:other"));
+        Assert.True(_Host.Ran("log.zip?a=1&amp;b=2"));
         Assert.True(_Host.Ran("document.querySelector(\"#log-user-id\").innerHTML = \"ready other\";"));
 
         _Host.Post("sendWsMessage", new { sub = "s1", func = "f1", data = "d1" });
@@ -125,6 +130,19 @@ public class AdminTests
         Assert.True(_Host.Ran("#nuxtlog-body"));
         Assert.DoesNotContain("rgba", _Host.Scripts.Last(s => s.Contains("#nuxtlog-body")));
         File.Delete(cache);
+
+        // 今日は前回の差分を足す (重なった分は 1 つ); 過ぎた日を見ても差分の起点は変わらない
+        string today = DateTime.UtcNow.AddHours(9).ToString("yyyy-MM-dd"), info = Path.Combine(Path.GetDirectoryName(cache)!, "QueryInfo.json");
+        foreach (var date in new[] { today, today, "2025-02-01" })
+        {
+            string last = File.Exists(info) ? File.ReadAllText(info) : "";
+            _Host.Mark();
+            _Host.Post("queryNuxtLog", new { date, func = "SedWebApp", disp = false, word = "slow", upload = 0 });
+            Assert.True(_Host.Ran("#nuxtlog-body"));
+            if (date == today) Assert.Single(System.Text.RegularExpressions.Regex.Matches(_Host.Scripts.Last(s => s.Contains("#nuxtlog-body")), "slow</span>"));
+            else Assert.Equal(last, File.ReadAllText(info));
+        }
+        File.Delete(Path.Combine(Path.GetDirectoryName(cache)!, "2025-02-01-nuxtlog.json"));
     }
 
     [Fact]
@@ -143,7 +161,7 @@ public class AdminTests
     public void BigQueryLogViewerShowsFiltersAndOpensTheItems()
     {
         var task = Guid.NewGuid();
-        var item = new MarketItemInfo { Name = "テスト商品", Url = "http://127.0.0.1/item/1", History = "TL", TaskId = task };
+        var item = new MarketItemInfo { Name = "テスト商品 <b>1</b>", Url = "http://127.0.0.1/item/1", History = "TL", TaskId = task };
         var entry = new BQLogEntry { TaskId = task, Id = item.Id, Asin = "B0TEST0001", Item = item, AiAnswers = new() { new(0.0125m, 100, 20, 30) } };
         // サブアプリと同じく SdLog から共有メモリロガーを経て BigQuery app-log へ
         _ = SdLog.Info("[PriceScouterItem]", entry);
@@ -156,7 +174,7 @@ public class AdminTests
         Assert.True(_Host.Ran("document.querySelector(\"#spinner-frame\").className = \"spinner-frame\";"));
         string table = _Host.Scripts.Last(s => s.Contains("#tableView"));
         Assert.Contains("<strong>B0TEST0001</strong>", table);
-        Assert.Contains("<td>テスト商品</td>", table);
+        Assert.Contains($"<td>{System.Net.WebUtility.HtmlEncode(item.Name)}</td>", table); // 名前の <b> は文字のまま
         Assert.Contains("<strong>$0.0125</strong>", table);
 
         _Host.Mark();

@@ -69,6 +69,26 @@ public class InfrastructureTests
         var rows = AldeDorHost.Table("app-log").Split('\n').Where(l => l.Contains(run)).Select(l => l.ToAnonType(new { ts = DateTime.MinValue, js = "" })!).ToList();
         Assert.Equal(Enumerable.Range(0, 302), rows.Select(r => r.js.ToAnonType(new { n = 0 })!.n));
         Assert.All(rows, r => Assert.InRange(r.ts, before, DateTime.UtcNow.AddSeconds(1)));
+
+        // 送れなかった分はバッファに戻り、次のフラッシュで送られる
+        string table = AldeDorHost.Table("app-log", path: true);
+        var console = Console.Out;
+        var output = new StringWriter();
+        File.Move(table, table + ".off");
+        Directory.CreateDirectory(table); // 書けない表
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
+        {
+            logger.WriteLog($"{{\"run\":\"{run}\",\"n\":302}}");
+            Assert.True(AldeDorHost.WaitUntil(() => { logger.FlushLogs(); return output.ToString().Contains(table); }));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Directory.Delete(table);
+            File.Move(table + ".off", table);
+        }
+        Assert.True(AldeDorHost.WaitUntil(() => { logger.FlushLogs(); return AldeDorHost.Table("app-log").Contains($"\\\"n\\\":302}}"); }));
     }
 
     [Fact]
@@ -77,11 +97,12 @@ public class InfrastructureTests
         var atHost = new BlockingCollection<(string, byte[])>();
         var atClient = new BlockingCollection<(string, byte[])>();
         string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ipc-" + Guid.NewGuid())).FullName;
-        await using var host = EasyIPC.NewHost(dir, (p, e) => atHost.Add((p, e)));
+        await using var host = EasyIPC.NewHost(dir, (p, e) => atHost.Add(p.Contains("fails") ? throw new InvalidOperationException(p) : (p, e)));
         await using var client = EasyIPC.NewClient(host.Suffix, (p, e) => atClient.Add((p, e)));
 
         Assert.True(host.Enqueue(new { cmd = "to-client", n = 1 }, new byte[] { 1, 2, 3 }));
         Assert.True(host.Enqueue(new { cmd = "to-client", n = 2 }));  // 前の書き込みが読まれるまで待って再試行
+        Assert.True(client.Enqueue(new { cmd = "fails" })); // 受け手の処理が失敗しても次を受ける
         Assert.True(client.Enqueue(new { cmd = "to-host" }, System.Text.Encoding.UTF8.GetBytes("日本語")));
 
         Assert.True(atClient.TryTake(out var first, 5000));
@@ -93,6 +114,12 @@ public class InfrastructureTests
         Assert.True(atHost.TryTake(out var back, 5000));
         Assert.Equal("{\"cmd\":\"to-host\"}", back.Item1);
         Assert.Equal("日本語", System.Text.Encoding.UTF8.GetString(back.Item2));
+
+        // 同じプロセスのほかの IPC を閉じても動く
+        EasyIPC.NewHost(Directory.CreateDirectory(dir + "-2").FullName).Dispose();
+        Assert.True(host.Enqueue(new { cmd = "after" }));
+        Assert.True(atClient.TryTake(out var after, 5000));
+        Assert.Equal("{\"cmd\":\"after\"}", after.Item1);
     }
 
     [Fact]

@@ -120,6 +120,9 @@ public class LaunchTests
         Assert.True(_Host.Answered("errorLogin"));
         Assert.True(_Host.Answered("SALT不正値のため処理できません."));
         Assert.Equal(2, _Host.Posted.Count(m => m.Contains("errorRegister")));
+        // 処理の例外は記録される
+        _Host.Post("generatePwd", new { salt = "not-base64", pwd = "p", uid = "u", mail = "m", gid = "g" });
+        Assert.True(AldeDorHost.WaitUntil(() => { App.Infrastructure.MemMappedLogger.Instance.FlushLogs(); return AldeDorHost.Table("app-log").Contains("Error processing message type 'generatePwd'"); }));
     }
 
     [Fact]

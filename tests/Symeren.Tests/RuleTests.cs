@@ -99,6 +99,9 @@ public class RuleTests
         Equal(1200.5m, m.Price); Equal(300m, m.ShippingFee); False(m.IsNew);
         Equal(id, m.Id); Equal("42", m.Name); False(m.HasStock);
         Equal(0m, m.DiscountYen); Null(m.Url); Equal(1200.5m, m["Price"]);
+        var task = Guid.NewGuid(); // JSON から読んだ値を Guid? / DateTimeOffset? へ
+        var j = MarketItemInfo.From(X("{\"TaskId\":\"" + task + "\",\"RetreivedAt\":\"2025-01-15T00:10:03.123Z\"}"));
+        Equal((task, new DateTimeOffset(2025, 1, 15, 0, 10, 3, 123, TimeSpan.Zero)), (j.TaskId, j.RetreivedAt));
     }
 
     [Fact]
@@ -153,6 +156,7 @@ public class RuleTests
         True(i.Compare(i, Item("Isbn10", "400000000X")));
         var s = Item("Asin", "B00TEST123");
         True(s.Compare(s, Item("ASIN", "b00test123"))); Equal("B00TEST123", s["asin"]);
+        Single(new HashSet<MarketItemInfo> { s, Item("ASIN", "b00test123") }); // 同一とみなす商品は同じハッシュ
     }
 
     [Fact]

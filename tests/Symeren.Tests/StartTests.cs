@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using Common;
 using Xunit;
@@ -20,15 +21,20 @@ public class StartTests
     }
 
     [Fact]
-    public void StartWithoutEtcdShowsServiceUnavailable()
+    public void StartWithoutEtcdShowsServiceUnavailableAndKeepsTheSettingsEndpoints()
     {
         string etcd = Path.Combine(AldeDorHost.CloudData, "files", "lorlaria-fs00", "GlobalSettings", "etcd.json");
+        string settings = Path.Combine(Path.GetDirectoryName(typeof(AldeDor.CMForm).Assembly.Location)!, "AldeDor.settings.json"), saved = File.ReadAllText(settings);
+        File.WriteAllText(settings, saved.Replace("{", "{ \"AzFuncEndpoint\": \"http://127.0.0.1:7071/api\","));
         File.Move(etcd, etcd + ".off");
         try
         {
-            Assert.Contains("HttpSrv:> /scm/service-unavailable.html", AldeDorHost.RunProcess(_ => { }));
+            string tunnel = "";
+            Assert.Contains("HttpSrv:> /scm/service-unavailable.html", AldeDorHost.RunProcess(_ =>
+                tunnel = new HttpClient().GetStringAsync("http://localhost:1986/dev-tunnel?uid=SampleUser000000000001").Result.ToAnonType(new { bin64s = "" })!.bin64s));
+            Assert.Contains("\"suc\":\"ok\"", Encoding.UTF8.GetString(Convert.FromBase64String(tunnel))); // 設定ファイルの Azure Functions に聞いた
         }
-        finally { File.Move(etcd + ".off", etcd); }
+        finally { File.Move(etcd + ".off", etcd); File.WriteAllText(settings, saved); }
     }
 
     [Fact]
@@ -77,10 +83,30 @@ public class StartTests
         Assert.False(string.IsNullOrEmpty(user.tk));
         Assert.Equal("failed", (await Tunnel("nobody")).ToAnonType(new { suc = "" })!.suc);
 
+        // app のパスを替えるのは開発モードだけ
         string app = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid())).FullName;
         File.WriteAllText(Path.Combine(app, "a.txt"), "app page");
-        await http.GetStringAsync($"{root}/dev-tunnel-path?path={Uri.EscapeDataString(app)}");
+        await http.GetAsync($"{root}/dev-tunnel-path?path={Uri.EscapeDataString(app)}");
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.GetAsync($"{root}/app/a.txt")).StatusCode);
+        AldeDorHost.Setting("IsDevMode", true);
+        try { await http.GetStringAsync($"{root}/dev-tunnel-path?path={Uri.EscapeDataString(app)}"); }
+        finally { AldeDorHost.Setting("IsDevMode", false); }
         Assert.Equal("app page", await http.GetStringAsync($"{root}/app/a.txt"));
+
+        // 登録したフォルダの外は出さない; 宣言より短い本文で接続が閉じても答える
+        File.WriteAllText(Path.Combine(app, "..", "outside.txt"), "outside");
+        Assert.StartsWith("HTTP/1.1 404", Raw("GET /app/../outside.txt HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.1 200", Raw("POST /scm/app.css HTTP/1.1\r\nHost: localhost\r\nContent-Length: 10\r\n\r\nabc"));
+
+        string Raw(string request)
+        {
+            using var tcp = new TcpClient("127.0.0.1", host.Env.LocalHttpPort);
+            var stream = tcp.GetStream();
+            stream.Write(Encoding.ASCII.GetBytes(request), 0, request.Length);
+            tcp.Client.Shutdown(SocketShutdown.Send);
+            var status = Task.Run(() => new StreamReader(stream).ReadLine());
+            return status.Wait(10000) ? status.Result ?? "" : "no answer";
+        }
     }
 
     [Fact]

@@ -8,12 +8,13 @@ namespace Common
     /// </summary>
     public class EnvManager
     {
-        public static EnvManager Instance { get; } = new EnvManager();
-
         /// <summary>Azure Functions のベース URL (起動時に etcd.json の値で上書き)</summary>
         public static string AzFuncEndpoint { get; set; } = string.Empty;
         /// <summary>Web アプリのベース URL (起動時に etcd.json の値で上書き)</summary>
         public static string NuxtAppBaseUrl { get; set; } = string.Empty;
+
+        // 上の 2 つの初期化のあとで作る (設定ファイルの値を空に戻させない)
+        public static EnvManager Instance { get; } = new EnvManager();
 
         private static readonly string _SessionId = UTL.NewB62Guid();
         public static string SessionId() => _SessionId;

@@ -169,8 +169,8 @@ namespace AldeDor
 					var from = arg.Val<string>("from");
 					using (var dom = new DynamicDOM(JsInvoker))
 					{
-						dom["#link-to-log"].innerHTML = $"<a href=\"{url}\" download=\"log.zip\">download log zip from user id:{from}</a>";
-                        dom["#log-user-id"].innerHTML = "ready " + from;
+						dom["#link-to-log"].innerHTML = $"<a href=\"{_HtmlEncode(url)}\" download=\"log.zip\">download log zip from user id:{_HtmlEncode(from)}</a>";
+                        dom["#log-user-id"].innerHTML = "ready " + _HtmlEncode(from);
 						dom["#log-user-id"].className = "blink-fade-20s";
                     }
                 }

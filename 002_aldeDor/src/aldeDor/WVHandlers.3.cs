@@ -282,11 +282,11 @@ namespace AldeDor
 
         Task __RestoreFromTray()
         {
-            return Task.Run(() =>
+            return Task.Run(() => this.Invoke(new Action(() => // ハンドルは UI スレッドで
             {
                 ShowWindow(this.Handle, 6 /*SW_SHOW_MINIMIZED*/);
                 ShowWindow(this.Handle, 9 /*SW_RESTORE = 9*/);
-            });
+            })));
         }
 
         Task __MaximizeToNormalWindow()

@@ -36,6 +36,7 @@ public class MemMappedLogger
     
     // --- Consts ---
     private const long _LogFlushLimit = 1024 * 60 * 2;
+    private long _FlushSize = _LogFlushLimit;
 
     private MemMappedLogger() { }
 
@@ -65,6 +66,7 @@ public class MemMappedLogger
     public void InitServer(string pathToBackupFile, int flushSize = (int)_LogFlushLimit)
     {
         _BackupFileDir = pathToBackupFile;
+        _FlushSize = flushSize;
 
         var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
         MutexAccessRule mar = new(sid, MutexRights.FullControl, AccessControlType.Allow);
@@ -120,19 +122,20 @@ public class MemMappedLogger
            
             try {
             var fi = new FileInfo(filePath);
-            var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            var sid = WindowsIdentity.GetCurrent().User; // 自分のアカウントだけ (ほかのアカウントにログを読み書きさせない)
             var ac = fi.GetAccessControl();
             ac.AddAccessRule(new FileSystemAccessRule(
             sid,
             FileSystemRights.FullControl,
             AccessControlType.Allow));
             fi.SetAccessControl(ac);
-            } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
+            } catch (Exception e) when (e is PlatformNotSupportedException || e is NotImplementedException) { } // Mono では ACL を設定できない
         }
     }
 
     public void InitClient(int flushSize = (int)_LogFlushLimit)
     {
+        _FlushSize = flushSize;
         var r = MemoryMappedFile.OpenExisting(ManageMapName);
         if (r == null) { return; }
         _ManageMemMap = r;
@@ -179,6 +182,7 @@ public class MemMappedLogger
         {
             return;
         }
+        var logsPushed = new List<string>();
         _GlobalMutex.WaitOne();
         try
         {
@@ -192,7 +196,6 @@ public class MemMappedLogger
                 using (var dataAccessor = _DataMemMap.CreateViewAccessor())
                 {
                     long sum = 0;//bulkのサイズ合計
-                    var logsPushed = new List<string>();
                     var offsetToRead = mi.RecordedLogOffset;
                     var cleared = false;
                     do
@@ -218,26 +221,28 @@ public class MemMappedLogger
                         var str = Encoding.UTF8.GetString(le.Data).TrimEnd('\0');
                         logsPushed.Add(str);
                         offsetToRead = le.Next;
-                    } while (sum < _LogFlushLimit);
+                    } while (sum < _FlushSize);
                     if (!cleared)
                     {
                         managementAccessor.Write(8, offsetToRead);
                         managementAccessor.Write(16, mi.Unrecorded);
                     }
-                    if (logsPushed.Count > 0)
-                    {
-                        BigQueryHelper.InsertDevelopLog(logsPushed);
-                    }
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Common.SdLog.Err("[MemMappedLogger] failed to read the log buffer\r\n" + ex);
             return;
         }
         finally
         {
             _GlobalMutex.ReleaseMutex();
+        }
+        // 送信はミューテックスの外で (通信の待ちで WriteLog を止めない)。送れなければバッファに書き戻して次のフラッシュで送る
+        if (logsPushed.Count > 0 && !BigQueryHelper.InsertDevelopLog(logsPushed))
+        {
+            logsPushed.ForEach(log => _WriteLogInternal(log));
         }
     }
     public void WriteLog(string message)
@@ -247,7 +252,7 @@ public class MemMappedLogger
         if (unrecordedBytes < 0)
             return;
 
-        if (unrecordedBytes >= _LogFlushLimit)
+        if (unrecordedBytes >= _FlushSize)
         {
             if(_LogSignalEvent == null)
             {

@@ -63,6 +63,7 @@ namespace App.Infrastructure
 			_MachineId = Guid.NewGuid().ToString();
 			_ApplicationCallback = applicationCallback;
 			_Cts = new CancellationTokenSource();
+			_Event.Reset(); // 前の接続 (失敗も) の合図を残さない
 			_WebSocketTask = Task.Factory.StartNew(() =>
 				_WebSocketProc(_Cts.Token, account, connectionString, hubName),
 					_Cts.Token,
@@ -99,11 +100,16 @@ namespace App.Infrastructure
 				{
 					await _WebSock.ConnectAsync(clientUri, cts);
 				}
-				catch (OperationCanceledException)
+				catch (Exception ex)
 				{
 					SdLog.Err(
-						"[webscok] WebSocket connection canceled.",
+						$"[webscok] WebSocket connection failed or canceled. {ex.Message}",
 						ConsoleColor.Red);
+					// Init の待ちを解く (_WebPubSub が null なら Init はあきらめる)
+					_WebSock.Dispose();
+					_WebSock = null;
+					_WebPubSub = null;
+					_Event.Set();
 					return;
 				}
 				SdLog.Info(
@@ -113,11 +119,19 @@ namespace App.Infrastructure
 			_Event.Set();
 
 			var receiveBuffer = new byte[1024 * 64];
-			while (_WebSock.State == WebSocketState.Open)
+			while (_WebSock?.State == WebSocketState.Open)
 			{
 				try
 				{
-					WebSocketReceiveResult result = await _WebSock.ReceiveAsync(new ArraySegment<byte>(receiveBuffer), cts);
+					// 複数のフレームに分かれたメッセージは最後のフレームまでつなげる
+					WebSocketReceiveResult result;
+					int received = 0;
+					do
+					{
+						if (received == receiveBuffer.Length) Array.Resize(ref receiveBuffer, receiveBuffer.Length * 2);
+						result = await _WebSock.ReceiveAsync(new ArraySegment<byte>(receiveBuffer, received, receiveBuffer.Length - received), cts);
+						received += result.Count;
+					} while (!result.EndOfMessage);
 					if (result.MessageType == WebSocketMessageType.Close)
 					{
 						await _WebSock.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", CancellationToken.None);
@@ -128,7 +142,7 @@ namespace App.Infrastructure
 					{
 						try
 						{
-							var res = System.Text.Encoding.UTF8.GetString(receiveBuffer, 0, result.Count);
+							var res = System.Text.Encoding.UTF8.GetString(receiveBuffer, 0, received);
 							SdLog.Debug($"[webscok] recv: {res}", ConsoleColor.Yellow);
 
 							// WebPubSubは先頭にユーザーIDが追記されるため取り除く
@@ -188,12 +202,13 @@ namespace App.Infrastructure
 			}
 			finally
 			{
-				_Event = new ManualResetEvent(false);
-				_UserAccounts.Clear();
+				_Event.Reset();
+				lock (_UserAccounts) _UserAccounts.Clear();
 				_PingId = string.Empty;
 				_PongFirstReceived = new DateTime(0);
 				_WebSocketTask = null;
 				_WebPubSub = null;
+				_WebSock?.Dispose(); // まだ受信中のループはこれで抜ける
 				_WebSock = null;
 				SdLog.Debug("[wss] StopAsync()", ConsoleColor.Magenta);
 			}
@@ -217,7 +232,7 @@ namespace App.Infrastructure
 
 		public List<string> ActiveConnections()
 		{
-			return _UserAccounts.Keys.ToList();
+			lock (_UserAccounts) return _UserAccounts.Keys.ToList();
 		}
 
 		public void Ping()
@@ -370,22 +385,25 @@ namespace App.Infrastructure
 							}
 						}
 
-						if (_PingId != id)
+						lock (_UserAccounts)
 						{
-							// 最初に受け取ったpongのユーザーIDを記録（オンラインのユーザー）
-							_UserAccounts.Clear();
-							_UserAccounts.Add(_UserId, DateTime.Now);
-							_PingId = (string)id;
-							_PongFirstReceived = DateTime.Now;
-						}
+							if (_PingId != id)
+							{
+								// 最初に受け取ったpongのユーザーIDを記録（オンラインのユーザー）
+								_UserAccounts.Clear();
+								_UserAccounts.Add(_UserId, DateTime.Now);
+								_PingId = (string)id;
+								_PongFirstReceived = DateTime.Now;
+							}
 
-						if (_UserAccounts.ContainsKey(from))
-						{
-							_UserAccounts[from] = DateTime.Now;
-						}
-						else
-						{
-							_UserAccounts.Add(from, DateTime.Now);
+							if (_UserAccounts.ContainsKey(from))
+							{
+								_UserAccounts[from] = DateTime.Now;
+							}
+							else
+							{
+								_UserAccounts.Add(from, DateTime.Now);
+							}
 						}
 						SdLog.Debug($"[webscok] pong: {dobj.AsJson()}", ConsoleColor.Yellow);
 						return;

@@ -481,7 +481,7 @@ namespace Common.DataTypes
 
 				if (propInfo != null)
 				{
-					var propType = propInfo.PropertyType;
+					var propType = Nullable.GetUnderlyingType(propInfo.PropertyType) ?? propInfo.PropertyType; // Guid? などは中の型に変換する
 					try
 					{
 						// StringのObject Valueを、プロパティの型に直接変換する。
@@ -518,6 +518,14 @@ namespace Common.DataTypes
 							{
 								convertedValue = dt;
 							}
+							else if (propType == typeof(DateTimeOffset) && value is DateTime dtv)
+							{
+								convertedValue = new DateTimeOffset(dtv);
+							}
+							else if (propType == typeof(DateTimeOffset) && DateTimeOffset.TryParse(strValue, out var dto))
+							{
+								convertedValue = dto;
+							}
 							else if (propType == typeof(bool) && bool.TryParse(strValue, out var b))
 							{
 								convertedValue = b;
@@ -551,7 +559,8 @@ namespace Common.DataTypes
 			}
 		}
 
-		public override int GetHashCode() => base.GetHashCode() ^ Id.GetHashCode();
+		// Equals は比較 DSL で決まるので、等しいとみなす商品どうしが必ず同じ値になるよう一定にする
+		public override int GetHashCode() => 0;
 
 		public void MarkFilter(char code)
 		{

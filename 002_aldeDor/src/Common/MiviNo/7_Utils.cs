@@ -235,7 +235,7 @@ namespace Common
             if (date < startdt) { return string.Empty; }  // 2025年以前の日付はサポート外
 
             BigInteger diffHours = (BigInteger)(date - startdt).TotalHours;
-            if (diffHours > 238328) { return string.Empty; }  // 上限を超える日付はサポート外
+            if (diffHours >= 238328) { return string.Empty; }  // 上限 (62^3 時間) を超える日付はサポート外
 
             var sb = new StringBuilder();
             while (diffHours > 0)

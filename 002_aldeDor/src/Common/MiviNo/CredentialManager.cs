@@ -95,14 +95,13 @@ namespace Common
             };
 
             bool success = CredWrite(ref cred, 0);
+            int lastError = Marshal.GetLastWin32Error();
+            // メモリを解放 (失敗しても)
+            Marshal.FreeCoTaskMem(unmanagedPointer);
             if (!success)
             {
-                int lastError = Marshal.GetLastWin32Error();
                 throw new Exception($"Failed to save credential. Error code: {lastError}");
             }
-
-            // メモリを解放
-            Marshal.FreeCoTaskMem(unmanagedPointer);
         }
 
         public static string? GetUserId()
@@ -216,14 +215,13 @@ namespace Common
                 };
 
                 bool success = CredWrite(ref cred, 0);
+                int lastError = Marshal.GetLastWin32Error();
+                // メモリを解放 (失敗しても)
+                Marshal.FreeCoTaskMem(unmanagedPointer);
                 if (!success)
                 {
-                    int lastError = Marshal.GetLastWin32Error();
                     throw new Exception($"Failed to save credential. Error code: {lastError}");
                 }
-
-                // メモリを解放
-                Marshal.FreeCoTaskMem(unmanagedPointer);
                 return true;
             }
             catch (Exception ex)

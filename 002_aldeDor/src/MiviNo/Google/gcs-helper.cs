@@ -80,7 +80,7 @@ namespace Common.MiviNo.Google
             }
             catch (global::Google.GoogleApiException ex)
             {
-                return (false, (int)ex.Error.Code);
+                return (false, (ex.Error?.Code ?? (int)ex.HttpStatusCode));
             }
             catch (Exception)
             {
@@ -109,7 +109,7 @@ namespace Common.MiviNo.Google
             }
             catch (global::Google.GoogleApiException ex)
             {
-                return (false, (int)ex.Error.Code, default(T));
+                return (false, (ex.Error?.Code ?? (int)ex.HttpStatusCode), default(T));
             }
             catch (Exception)
             {
@@ -138,7 +138,7 @@ namespace Common.MiviNo.Google
             }
             catch (global::Google.GoogleApiException ex)
             {
-                return (false, (int)ex.Error.Code, default(T));
+                return (false, (ex.Error?.Code ?? (int)ex.HttpStatusCode), default(T));
             }
             catch (Exception)
             {
@@ -167,7 +167,7 @@ namespace Common.MiviNo.Google
             }
             catch (global::Google.GoogleApiException ex)
             {
-                return (false, (int)ex.Error.Code, null);
+                return (false, (ex.Error?.Code ?? (int)ex.HttpStatusCode), null);
             }
             catch (Exception)
             {
@@ -193,7 +193,7 @@ namespace Common.MiviNo.Google
             }
             catch (global::Google.GoogleApiException ex)
             {
-                return (false, (int)ex.Error.Code, null);
+                return (false, (ex.Error?.Code ?? (int)ex.HttpStatusCode), null);
             }
             catch (Exception)
             {
@@ -215,7 +215,7 @@ namespace Common.MiviNo.Google
             }
             catch (global::Google.GoogleApiException ex)
             {
-                return (false, (int)ex.Error.Code, null);
+                return (false, (ex.Error?.Code ?? (int)ex.HttpStatusCode), null);
             }
             catch (Exception)
             {

@@ -265,10 +265,11 @@ public partial class CMForm : Form
                 {
                     var oldLogEntries = JsonConvert.DeserializeObject<List<CMForm.LogEntry>>(File.ReadAllText(logFullPath))
                                     ?? new List<CMForm.LogEntry>();
-                    LogEntries = LogEntries.Concat(oldLogEntries).OrderByDescending(r => r.TimeGenerated).ToList();
+                    // 差分は前回の 5 分前から取り直すので、重なった分は 1 つにする
+                    LogEntries = LogEntries.Concat(oldLogEntries).Distinct().OrderByDescending(r => r.TimeGenerated).ToList();
                 }
                 File.WriteAllText(logFullPath, JsonConvert.SerializeObject(LogEntries));
-                File.WriteAllText(queryInfoPath, JsonConvert.SerializeObject(queryInfo));
+                if (isToday) File.WriteAllText(queryInfoPath, JsonConvert.SerializeObject(queryInfo)); // 差分の起点は今日のログだけのもの
                 return true;
 
             }
@@ -283,7 +284,7 @@ public partial class CMForm : Form
         {
             try
             {
-                var http = new HttpClient();
+                using var http = new HttpClient();
                 var values = new Dictionary<string, string>
                                                     {
                                                         { "grant_type", "client_credentials" },

@@ -152,9 +152,9 @@ namespace AldeDor
                     <tr>
                         <td><button class=""btn-s"" onclick=""showEntryDetails('{i.key}')"">🔎</button></td>
                         <td class=""search-time"">{i.startTime.AddHours(9).ToString("yyyy-MM-dd HH:mm:ssJST")}</td>
-                        <td><span class=""badge badge-info"">{i.userId}</span></td>
-                        <td><strong>{i.asin}</strong></td>
-                        <td>{i.keyword}</td>
+                        <td><span class=""badge badge-info"">{HE(i.userId)}</span></td>
+                        <td><strong>{HE(i.asin)}</strong></td>
+                        <td>{HE(i.keyword)}</td>
                         <td>{i.textSearchCount}</td>
                         <td>{i.lensSearchCount}</td>
                         <td>{i.matchedProducts} 件</td>

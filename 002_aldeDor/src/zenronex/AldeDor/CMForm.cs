@@ -44,7 +44,7 @@ public partial class CMForm : Form
                 }
                 string admin_uid = _AppConfig["ADMIN"].UserId;
 
-                var openFileDialog = new OpenFileDialog
+                using var openFileDialog = new OpenFileDialog
                 {
                     Filter = "JSON files (*.json)|*.json|All files (*.*)|*.*",
                     Title = "Select a JSON File",
@@ -364,17 +364,14 @@ public partial class CMForm : Form
 
         if (!string.IsNullOrEmpty(highlight))
         {
-            string encodedHighlight = System.Net.WebUtility.HtmlEncode(highlight);
-            highlightHit = escaped.IndexOf(encodedHighlight, StringComparison.OrdinalIgnoreCase) >= 0;
+            highlightHit = input.IndexOf(highlight, StringComparison.OrdinalIgnoreCase) >= 0;
 
             if (highlightHit)
             {
-                escaped = Regex.Replace(
-                    escaped,
-                    Regex.Escape(encodedHighlight),
-                    $"<span style=\"background-color: yellow; font-weight: bold;\">{encodedHighlight}</span>",
-                    RegexOptions.IgnoreCase
-                );
+                // エスケープ前の文で語を探し (エンティティやタグの中は探さない)、語は元の大文字小文字のまま囲む
+                escaped = string.Concat(Regex.Split(input, "(" + Regex.Escape(highlight) + ")", RegexOptions.IgnoreCase).Select((part, i) => i % 2 == 0
+                    ? __EscapeHtml(part).result
+                    : $"<span style=\"background-color: yellow; font-weight: bold;\">{__EscapeHtml(part).result}</span>"));
             }
         }
 

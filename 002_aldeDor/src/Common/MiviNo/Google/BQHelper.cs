@@ -174,8 +174,9 @@ namespace Common.MiviNo.Google
                 }
                 else return default;
             }
-            catch
+            catch (Exception e)
             {
+                SdLog.Err(e.ToString());
                 return default;
             }
         }

@@ -2,6 +2,7 @@ using Common;
 using HttpServerLite;
 using Microsoft.AspNetCore.StaticFiles;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -34,7 +35,7 @@ namespace App.Infrastructure
         /// <summary>
         /// key: 目錄名稱，value: 對應的實體目錄路徑
         /// </summary>
-        private Dictionary<string, string> _Directories = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> _Directories = new ConcurrentDictionary<string, string>();
         private Func<string, Task<string>> _DebugTunnel = null;
 
         #endregion
@@ -119,7 +120,7 @@ namespace App.Infrastructure
                     string baseDirectory = _Directories[paths[0]];
                     string relativePath = string.Join(Path.DirectorySeparatorChar, paths.Skip(1));
 
-                    fRequestedFilePath = Path.Combine(baseDirectory, relativePath);
+                    fRequestedFilePath = _PathInside(baseDirectory, relativePath);
                 }
                 else if (paths.Length > 0 && paths[0] == "dev-tunnel")
                 {
@@ -143,9 +144,9 @@ namespace App.Infrastructure
                     await ctx.Response.SendAsync(reply);
                     return;
                 }
-                else if (paths.Length > 0 && paths[0] == "dev-tunnel-path")
+                else if (paths.Length > 0 && paths[0] == "dev-tunnel-path" && EnvManager.Instance.IsDevMode)
                 {
-                    // 改變 app 名稱 對應 app 本身的路徑，也就是重新安裝到另一個地方
+                    // 改變 app 名稱 對應 app 本身的路徑，也就是重新安裝到另一個地方 (僅限開發模式)
 
                     Uri req_uri = new Uri("http://localhost" + ctx.Request.Url.Full);
                     var param = HttpUtility.ParseQueryString(req_uri.Query);
@@ -166,6 +167,7 @@ namespace App.Infrastructure
                         ctx.Response.Send("Root directory is not set.");
                         return;
                     }
+                    fRequestedFilePath = _PathInside(RootDirectory, string.Join(Path.DirectorySeparatorChar, paths));
                 }
 
 
@@ -192,6 +194,7 @@ namespace App.Infrastructure
                             }
 
                             bytesRead = ctx.Request.Data.Read(buffer, 0, buffer.Length);
+                            if (bytesRead <= 0) break; // 連線已關閉，收不到宣告的長度
 
                             if (bytesRead > 0)
                             {
@@ -247,6 +250,16 @@ namespace App.Infrastructure
                 _ = SdLog.Debug($"HttpSrv:> [500] {ctx.Request.Url.WithoutQuery} - {ex.Message}");
             }
 
+        }
+
+        /// <summary>
+        /// 目錄底下的實體路徑；指到目錄外 (.. 或絕對路徑) 時為空字串
+        /// </summary>
+        private static string _PathInside(string directory, string relativePath)
+        {
+            string root = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(root, relativePath));
+            return path.StartsWith(root, StringComparison.Ordinal) ? path : string.Empty;
         }
 
         private static string DefaultHtml()

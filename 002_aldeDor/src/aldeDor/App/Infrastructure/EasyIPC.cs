@@ -53,7 +53,7 @@ namespace App.Infrastructure
         /// <summary>
         /// 避免併發混雜用的互斥鎖
         /// </summary>
-        private static Mutex? _GlobalMutex { set; get; } = null;
+        private Mutex? _GlobalMutex { set; get; } = null;
         private EasyIPC() { }
 
         /// <summary>
@@ -120,12 +120,12 @@ namespace App.Infrastructure
                 // 2) 設定 ACL
                 try {
                 var fi = new FileInfo(filePath);
-                var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                var sid = WindowsIdentity.GetCurrent().User; // 只給自己的帳號 (不讓其他帳號讀寫訊息)
                 var acl = fi.GetAccessControl();
                 acl.AddAccessRule(new FileSystemAccessRule(
                     sid, FileSystemRights.FullControl, AccessControlType.Allow));
                 fi.SetAccessControl(acl);
-                } catch (PlatformNotSupportedException) { } // Mono では ACL を設定できない
+                } catch (Exception e) when (e is PlatformNotSupportedException || e is NotImplementedException) { } // Mono では ACL を設定できない
             }
             void __ApplySecurityToMutex(Mutex mutex)
             {
@@ -211,6 +211,7 @@ namespace App.Infrastructure
             catch (Exception ex)
             {
                 Console.WriteLine($"[easy ipc] init fails\r\n{ex.ToString()}");
+                throw;
             }
         }
         public virtual void Dispose()
@@ -310,7 +311,8 @@ namespace App.Infrastructure
                 var (success, payload, extra) = _Fetch();
                 if (success && _DequeueCallback != null)
                 {
-                    _DequeueCallback(payload, extra);
+                    try { _DequeueCallback(payload, extra); }
+                    catch (Exception ex) { Console.WriteLine($"[easy ipc] (callback exception)\r\n{ex}"); } // 一則出錯也繼續收下一則
                 }
 
                 Task.Delay(500).Wait();
@@ -355,16 +357,14 @@ namespace App.Infrastructure
                     else
                         _AccessorOut.Write(4, 0); // extra 長度
 
-                    // 接下來魔幻數必須最後寫入
-                    _AccessorOut.Write(8, _Magic);
-
-                    // 這樣還是會因為資料一次傳送完比較久，而讀取可以一氣呵成在中間跑去幹別的，但機率至少會下降
                     _AccessorOut.WriteArray(16, bytes, 0, bytes.Length); // 資料
                     if (extra != null && extra.Length > 0)
                     {
-                        // 這樣還是會因為資料一次傳送完比較久，而讀取可以一氣呵成在中間跑去幹別的，但機率至少會下降
                         _AccessorOut.WriteArray(16 + Padding(bytes.Length), extra, 0, extra.Length); // extra 資料
                     }
+
+                    // 魔幻數必須最後寫入：資料寫完才讓對方讀，寫不下而失敗時也不留下標記
+                    _AccessorOut.Write(8, _Magic);
                     _AccessorOut.Flush();
 
                 }
@@ -385,16 +385,14 @@ namespace App.Infrastructure
                     else
                         _AccessorIn.Write(4, 0); // extra 長度
 
-                    // 接下來魔幻數必須最後寫入
-                    _AccessorIn.Write(8, _Magic);
-
-                    // 這樣還是會因為資料一次傳送完比較久，而讀取可以一氣呵成在中間跑去幹別的，但機率至少會下降
                     _AccessorIn.WriteArray(16, bytes, 0, bytes.Length); // 資料
                     if (extra != null && extra.Length > 0)
                     {
-                        // 這樣還是會因為資料一次傳送完比較久，而讀取可以一氣呵成在中間跑去幹別的，但機率至少會下降
                         _AccessorIn.WriteArray(16 + Padding(bytes.Length), extra, 0, extra.Length); // extra 資料
                     }
+
+                    // 魔幻數必須最後寫入：資料寫完才讓對方讀，寫不下而失敗時也不留下標記
+                    _AccessorIn.Write(8, _Magic);
                     _AccessorIn.Flush();
                 }
                 return true;
@@ -498,6 +496,7 @@ namespace App.Infrastructure
             catch (Exception ex)
             {
                 Console.WriteLine($"[easy ipc] (_Fetch:exception)\r\n{ex.ToString()}");
+                (_Mode == 0 ? _AccessorIn : _AccessorOut).Write(8, 0L); // 讀不了的區塊清掉標記，以免通道一直卡住
                 return (false, string.Empty, null);
             }
             finally

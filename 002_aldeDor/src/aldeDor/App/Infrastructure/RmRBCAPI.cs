@@ -43,7 +43,7 @@ namespace AldeDor.App.Infrastructure
 
         public static RmRBCAPI Instance => _instance.Value;
 
-        private Dictionary<Guid, CMD> _CmdTrack = new Dictionary<Guid, CMD>();
+        private ConcurrentDictionary<Guid, CMD> _CmdTrack = new ConcurrentDictionary<Guid, CMD>(); // 送る側と ack を処理するループの両方から触る
         private Queue<ExpandoObject> _Cmds = new Queue<ExpandoObject>();
 
         #region Singleton
@@ -86,12 +86,16 @@ namespace AldeDor.App.Infrastructure
                     id = Guid.NewGuid()
                 });
                 if (!HellowResult.Item1)
+                {
+                    await ShutDown(); // 起動できなかった分を片付け、次の GetReady をやり直せるように
                     return RBCResultStatus.Error;
+                }
                 return RBCResultStatus.Ok;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                await ShutDown();
                 return RBCResultStatus.Error;
             }
 
@@ -146,7 +150,7 @@ namespace AldeDor.App.Infrastructure
 
         public async Task<RBCResultStatus> ShutDown(int waitTimer = _DefaultTimeoutValue)
         {
-            if (_RBProc == null || _Ipc == null)
+            if (_Ipc == null)
                 return RBCResultStatus.Ok;
             try
             {
@@ -182,7 +186,7 @@ namespace AldeDor.App.Infrastructure
             }
             finally
             {
-                _RBProc.Dispose();
+                _RBProc?.Dispose();
                 _RBProc = null;
 
                 await _Ipc.DisposeAsync();
@@ -243,7 +247,7 @@ namespace AldeDor.App.Infrastructure
                 _CmdTrack[id] = new CMD();
                 if (!_Ipc.Enqueue(obj, extra))
                 {
-                    _CmdTrack.Remove(id);
+                    _CmdTrack.TryRemove(id, out _);
                     return (false, string.Empty);
                 }
                 // await result or timeout
@@ -253,11 +257,11 @@ namespace AldeDor.App.Infrastructure
                 {
                     _CmdTrack[id].status = RBCResultStatus.Error;
                     _CmdTrack[id].resultString = "timeout";
-                    _CmdTrack.Remove(id);
+                    _CmdTrack.TryRemove(id, out _);
                     return (false, string.Empty);
                 }
                 string result = _CmdTrack[id].resultString;
-                _CmdTrack.Remove(id);
+                _CmdTrack.TryRemove(id, out _);
                 return (true, result);
             }
             catch (Exception e)
@@ -317,11 +321,11 @@ namespace AldeDor.App.Infrastructure
             dynamic dJack = dobj;
             string callback = dJack.ack;
             Guid rid = Guid.Parse(dJack.rid.ToString());
-            if (_CmdTrack.ContainsKey(rid))
+            if (_CmdTrack.TryGetValue(rid, out CMD cmd))
             {
                 if(callback == "exec-js")
-                    _CmdTrack[rid].resultString = dJack.result;
-                _CmdTrack[rid].waiter.TrySetResult();
+                    cmd.resultString = dJack.result;
+                cmd.waiter.TrySetResult();
             }
         }
         #endregion Main

@@ -205,8 +205,9 @@ namespace Common.MiviNo.Az
             {
                 return (false, ex.Error.Code, default);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SdLog.Err($"[AzFSHelper] DownloadAnonymousObject exception\r\n", ex, ConsoleColor.Red);
                 return (false, 500, default);
             }
         }
@@ -228,8 +229,9 @@ namespace Common.MiviNo.Az
             {
                 return (false, ex.Error.Code, default);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SdLog.Err($"[AzFSHelper] DownloadObject exception\r\n", ex, ConsoleColor.Red);
                 return (false, 500, default);
             }
         }
