@@ -8,7 +8,7 @@ namespace SymerenInstaller;
 
 public class SymerenInstaller : Form
 {
-    const long _RecomendedFreeSpace = 42949672960;
+    const long _RecommendedFreeSpace = 42949672960;
 
     /// <summary>
     /// 前バージョンのプロダクトコード
@@ -20,9 +20,9 @@ public class SymerenInstaller : Form
     const string _CurProductCode = "{F11DED1E-6B3C-4186-842B-2B819E5F3F70}";
 
     private System.ComponentModel.IContainer components = null;
-    private PictureBox pictureBox1;
-    private Label label1;
-    private Button button1;
+    private PictureBox _Picture;
+    private Label _TitleLabel;
+    private Button _InstallButton;
 
     string _InstalledPath = String.Empty;
 
@@ -42,9 +42,9 @@ public class SymerenInstaller : Form
         }
     }
 
-    private void button1_Click(object sender, EventArgs e)
+    private void _InstallButtonClick(object sender, EventArgs e)
     {
-        button1.Enabled = false;
+        _InstallButton.Enabled = false;
 
         Process[] processes = ProcessFinder.GetProcessesByName("AldeDor");
         if (processes.Length > 0)
@@ -57,7 +57,7 @@ public class SymerenInstaller : Form
             if (!ProcessFinder.WaitForExit(p, 10000) /* ms */)
             {
                 MessageBox.Show("せど楽クライアントマネージャを終了できませんでした。手動で終了してください。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                button1.Enabled = true;
+                _InstallButton.Enabled = true;
                 return;
 }
         }
@@ -66,15 +66,15 @@ public class SymerenInstaller : Form
         Directory.CreateDirectory(SymerenAppDataPath);
 
         // バージョン検知
-        if (GetInstallLocation(_OldProductCode))
+        if (IsInstalled(_OldProductCode))
         {
             MessageBox.Show("前バージョンを上書きします" , "Overwrite", MessageBoxButtons.OK, MessageBoxIcon.Information);
             OverwriteNewVersion();
             return;
-        } else if (GetInstallLocation(_CurProductCode))
+        } else if (IsInstalled(_CurProductCode))
         {
             MessageBox.Show("すでにインストールされています", "インストール済み", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            button1.Enabled = true;
+            _InstallButton.Enabled = true;
             return;
         }
 
@@ -93,16 +93,16 @@ public class SymerenInstaller : Form
                 // 空き容量を確認
                 if (drive.IsReady )
                 {
-                    if (drive.AvailableFreeSpace < _RecomendedFreeSpace )
+                    if (drive.AvailableFreeSpace < _RecommendedFreeSpace )
                     {
                         MessageBox.Show("空き容量が不足しています。\r\nせど楽AIのインストールには40GBの空き容量が必要です。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        button1.Enabled = true;
+                        _InstallButton.Enabled = true;
                         return;
                     }
                 } else
                 {
                     MessageBox.Show("このドライブにはインストールできません.", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    button1.Enabled = true;
+                    _InstallButton.Enabled = true;
                     return;
                 }
 
@@ -120,7 +120,7 @@ public class SymerenInstaller : Form
                         if (vcMatch == null)
                         {
                             MessageBox.Show("このインストーラーは不正です。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            button1.Enabled = true;
+                            _InstallButton.Enabled = true;
                             return;
                         }
 
@@ -154,7 +154,7 @@ public class SymerenInstaller : Form
                 if (match == null)
                 {
                     MessageBox.Show("このインストーラーは不正です。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    this.button1.Enabled = true;
+                    this._InstallButton.Enabled = true;
                     return;
                 }
 
@@ -163,7 +163,7 @@ public class SymerenInstaller : Form
                     if (stream == null)
                     {
                         MessageBox.Show("Embedded resource not found.");
-                        this.button1.Enabled = true;
+                        this._InstallButton.Enabled = true;
                         return;
                     }
 
@@ -192,7 +192,7 @@ public class SymerenInstaller : Form
                 }
             } else
             {
-                this.button1.Enabled = true;
+                this._InstallButton.Enabled = true;
             }
         }
     }
@@ -241,7 +241,7 @@ public class SymerenInstaller : Form
                 else
                 {
                     // user cancel
-                    button1.Enabled = true;
+                    _InstallButton.Enabled = true;
                     return;
                 }
             }
@@ -259,7 +259,7 @@ public class SymerenInstaller : Form
         if (match == null)
         {
             MessageBox.Show("このインストーラーは不正です。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            this.button1.Enabled = true;
+            this._InstallButton.Enabled = true;
             return;
         }
 
@@ -268,7 +268,7 @@ public class SymerenInstaller : Form
             if (stream == null)
             {
                 MessageBox.Show("Embedded resource not found.");
-                this.button1.Enabled = true;
+                this._InstallButton.Enabled = true;
                 return;
             }
 
@@ -322,7 +322,7 @@ public class SymerenInstaller : Form
     {
         if (msi.ExitCode == 0 || msi.ExitCode == 3010) return false;
         MessageBox.Show($"{what}に失敗しました。(終了コード {msi.ExitCode})", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        button1.Enabled = true;
+        _InstallButton.Enabled = true;
         return true;
     }
 
@@ -330,7 +330,7 @@ public class SymerenInstaller : Form
     /// インストール済みかチェック
     /// </summary>
     /// <param name="productCode">プロダクトコード</param>
-    public static bool GetInstallLocation(string productCode)
+    public static bool IsInstalled(string productCode)
     {
         string[] registryPaths = {
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall",
@@ -388,40 +388,40 @@ public class SymerenInstaller : Form
     private void InitializeComponent()
     {
         System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SymerenInstaller));
-        pictureBox1 = new PictureBox();
-        label1 = new Label();
-        button1 = new Button();
-        ((System.ComponentModel.ISupportInitialize)pictureBox1).BeginInit();
+        _Picture = new PictureBox();
+        _TitleLabel = new Label();
+        _InstallButton = new Button();
+        ((System.ComponentModel.ISupportInitialize)_Picture).BeginInit();
         SuspendLayout();
         // 
-        // pictureBox1
+        // _Picture
         // 
-        pictureBox1.Image = (Image)resources.GetObject("pictureBox1.Image");
-        pictureBox1.Location = new Point(11, 12);
-        pictureBox1.Name = "pictureBox1";
-        pictureBox1.Size = new Size(512, 207);
-        pictureBox1.TabIndex = 0;
-        pictureBox1.TabStop = false;
+        _Picture.Image = (Image)resources.GetObject("_Picture.Image");
+        _Picture.Location = new Point(11, 12);
+        _Picture.Name = "_Picture";
+        _Picture.Size = new Size(512, 207);
+        _Picture.TabIndex = 0;
+        _Picture.TabStop = false;
         // 
-        // label1
+        // _TitleLabel
         // 
-        label1.AutoSize = true;
-        label1.Font = new Font("Segoe UI", 14F, FontStyle.Bold | FontStyle.Italic);
-        label1.Location = new Point(11, 248);
-        label1.Name = "label1";
-        label1.Size = new Size(108, 32);
-        label1.TabIndex = 1;
-        label1.Text = "Installer";
+        _TitleLabel.AutoSize = true;
+        _TitleLabel.Font = new Font("Segoe UI", 14F, FontStyle.Bold | FontStyle.Italic);
+        _TitleLabel.Location = new Point(11, 248);
+        _TitleLabel.Name = "_TitleLabel";
+        _TitleLabel.Size = new Size(108, 32);
+        _TitleLabel.TabIndex = 1;
+        _TitleLabel.Text = "Installer";
         // 
-        // button1
+        // _InstallButton
         // 
-        button1.Location = new Point(430, 248);
-        button1.Name = "button1";
-        button1.Size = new Size(94, 29);
-        button1.TabIndex = 2;
-        button1.Text = "インストール";
-        button1.UseVisualStyleBackColor = true;
-        button1.Click += button1_Click;
+        _InstallButton.Location = new Point(430, 248);
+        _InstallButton.Name = "_InstallButton";
+        _InstallButton.Size = new Size(94, 29);
+        _InstallButton.TabIndex = 2;
+        _InstallButton.Text = "インストール";
+        _InstallButton.UseVisualStyleBackColor = true;
+        _InstallButton.Click += _InstallButtonClick;
         // 
         // SymerenInstaller
         // 
@@ -429,12 +429,12 @@ public class SymerenInstaller : Form
         AutoScaleMode = AutoScaleMode.Font;
         BackColor = SystemColors.Window;
         ClientSize = new Size(537, 307);
-        Controls.Add(button1);
-        Controls.Add(label1);
-        Controls.Add(pictureBox1);
+        Controls.Add(_InstallButton);
+        Controls.Add(_TitleLabel);
+        Controls.Add(_Picture);
         Name = "SymerenInstaller";
         Text = "SymerenInstaller 0.8.0.X";
-        ((System.ComponentModel.ISupportInitialize)pictureBox1).EndInit();
+        ((System.ComponentModel.ISupportInitialize)_Picture).EndInit();
         ResumeLayout(false);
         PerformLayout();
     }

@@ -27,7 +27,7 @@ public class InstallerTests : IDisposable
         Registry.LocalMachine.DeleteSubKeyTree(Uninstall + "{F11DED1E-6B3C-4186-842B-2B819E5F3F70}", false);
     }
 
-    static void Click(Form f) => Ui.Field<Button>(f, "button1").PerformClick();
+    static void Click(Form f) => Ui.Field<Button>(f, "_InstallButton").PerformClick();
     static string? InstallLocation() => Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\LorlaRia\Symeren", "InstallLocation", null) as string;
 
     [Fact]
@@ -35,8 +35,8 @@ public class InstallerTests : IDisposable
     {
         var form = new Installer();
         Assert.Equal("SymerenInstaller 0.8.0.X", form.Text);
-        Assert.NotNull(Ui.Field<PictureBox>(form, "pictureBox1").Image);
-        Assert.Equal("インストール", Ui.Field<Button>(form, "button1").Text);
+        Assert.NotNull(Ui.Field<PictureBox>(form, "_Picture").Image);
+        Assert.Equal("インストール", Ui.Field<Button>(form, "_InstallButton").Text);
         form.Dispose();
 
         string exe = typeof(Installer).Assembly.Location;
@@ -108,7 +108,7 @@ public class InstallerTests : IDisposable
     {
         // キャンセルするとボタンが戻る
         bool enabled = false;
-        Ui.Run(new Installer(), f => { Click(f); enabled = Ui.Field<Button>(f, "button1").Enabled; f.Close(); }, Ui.Answer("Cancel"));
+        Ui.Run(new Installer(), f => { Click(f); enabled = Ui.Field<Button>(f, "_InstallButton").Enabled; f.Close(); }, Ui.Answer("Cancel"));
         Assert.True(enabled);
         Assert.False(File.Exists(_MsiLog));
 
@@ -152,7 +152,7 @@ public class InstallerTests : IDisposable
             bool enabled = false;
             var form = new Installer();
             // 失敗の知らせに答えたあとでボタンを見て閉じる
-            var closeAfter = Ui.Answer("OK", () => Task.Delay(500).ContinueWith(_ => form.BeginInvoke(new Action(() => { enabled = Ui.Field<Button>(form, "button1").Enabled; form.Close(); }))));
+            var closeAfter = Ui.Answer("OK", () => Task.Delay(500).ContinueWith(_ => form.BeginInvoke(new Action(() => { enabled = Ui.Field<Button>(form, "_InstallButton").Enabled; form.Close(); }))));
             var texts = Ui.Run(form, Click, Ui.Folder(folder), Ui.Answer("OK"), closeAfter);
             Assert.Equal("インストールに失敗しました。(終了コード 87)", texts.Last());
             Assert.True(enabled);
@@ -164,7 +164,7 @@ public class InstallerTests : IDisposable
             File.WriteAllText(Path.Combine(desktop, "AldeDor.exe"), "");
             File.Delete(_MsiLog);
             enabled = false;
-            texts = Ui.Run(new Installer(), f => { Click(f); enabled = Ui.Field<Button>(f, "button1").Enabled; f.Close(); }, Ui.Answer("OK"), Ui.Answer("OK"), Ui.Answer("OK"), Ui.Answer("OK"));
+            texts = Ui.Run(new Installer(), f => { Click(f); enabled = Ui.Field<Button>(f, "_InstallButton").Enabled; f.Close(); }, Ui.Answer("OK"), Ui.Answer("OK"), Ui.Answer("OK"), Ui.Answer("OK"));
             Assert.Equal("前バージョンのアンインストールに失敗しました。(終了コード 87)", texts.Last());
             Assert.Equal(new[] { "/x {8507DC20-65BB-4A04-ADA9-A106B77AECD4} /quiet /norestart" }, File.ReadAllLines(_MsiLog));
             Assert.True(enabled);
