@@ -102,7 +102,7 @@ namespace AldeDor
             global::App.Infrastructure.MemMappedLogger.Instance.InitServer(_EnvManager.MemMapDir);
             global::App.Infrastructure.EasyHttpServer.Instance.StartServer(_EnvManager.LocalHttpPort);
             global::App.Infrastructure.EasyHttpServer.Instance.RegisterDirectory("scm", Path.Combine(_EnvManager.AppRootPath, "www"));
-            global::App.Infrastructure.EasyHttpServer.Instance.SetDevelopersTunnel(_DevelopperTunnel);
+            global::App.Infrastructure.EasyHttpServer.Instance.SetDevelopersTunnel(_DevelopersTunnel);
             this.Load += _FormLoaded;
 
             AldeDor.App.Infrastructure.RmRBCAPI.Instance.Init(_EnvManager.ConfigPath);
@@ -131,7 +131,7 @@ namespace AldeDor
                 }
             }
         }
-        private async Task<string> _DevelopperTunnel(string uid)
+        private async Task<string> _DevelopersTunnel(string uid)
         {
             (string content, bool suc) = await global::App.Infrastructure.ReST.HttpPostAsync(EnvManager.AzFuncEndpoint + @"/debug-tunnel", new { uid = uid }, "application/json");
             if (suc)

@@ -289,7 +289,7 @@ namespace AldeDor
                 if(LUID / 10000 == 3)
                 {
                     // 社員は、developer_preview_verがあれば(ACLが0x10の場合）
-                    if((acl & 0x0010) != 0)
+                    if((acl & (int)ACLS.Administrator) != 0)
                     {
                         if(!string.IsNullOrEmpty(developer_preview_ver))
                         {

@@ -1,4 +1,4 @@
-// Stands in for the product's Azure Functions app: only POST {AzFuncEndpoint}/debug-tunnel (CMForm._DevelopperTunnel).
+// Stands in for the product's Azure Functions app: only POST {AzFuncEndpoint}/debug-tunnel (CMForm._DevelopersTunnel).
 // Body {"uid":"..."}; answered from <data>/users.json, an object keyed by uid whose values are
 // {"cc":"1","ma":"mail@example.com","acl":"16","acid":"123","tk":"token"}:
 // a known uid gets {"suc":"ok", ...those fields}, anything else {"suc":"failed"}.

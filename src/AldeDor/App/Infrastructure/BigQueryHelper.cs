@@ -55,8 +55,8 @@ public class BigQueryHelper
                 };
                 using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(credential);
                 var serviceAccountCredential = ServiceAccountCredential.FromServiceAccountData(stream);
-                var credential2 = GoogleCredential.FromServiceAccountCredential(serviceAccountCredential).CreateScoped(scopes);
-                _BqClient = BigQueryClient.Create("symerenai", credential2);
+                var scopedCredential = GoogleCredential.FromServiceAccountCredential(serviceAccountCredential).CreateScoped(scopes);
+                _BqClient = BigQueryClient.Create("symerenai", scopedCredential);
                 return true;
             }
         }
@@ -73,7 +73,7 @@ public class BigQueryHelper
     {
         try
         {
-            var rows2 = jsonObjs.Select(r =>
+            var rows = jsonObjs.Select(r =>
             {
                 var js = string.Empty;
                 var ts = string.Empty;
@@ -82,7 +82,7 @@ public class BigQueryHelper
                 {
                     if (long.TryParse(r.Substring(0, z), out var t))
                     {
-                        var dt = new DateTime((long)t, DateTimeKind.Utc);
+                        var dt = new DateTime(t, DateTimeKind.Utc);
                         ts = dt.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
                         js = r.Substring(z + 1);
                     }
@@ -106,7 +106,7 @@ public class BigQueryHelper
             {
                 if (!BackOff.ExponentialBackOffAndRetry(() => { return BigQueryConnect(); }, 5, 2000)) { return false; }
             }
-            _BqClient.InsertRows("symeren_ai", "app-log", rows2);
+            _BqClient.InsertRows("symeren_ai", "app-log", rows);
             return true;
         }
         catch (Exception ex)

@@ -35,9 +35,9 @@ namespace App.Infrastructure
             if (_MainForm == null) return null;
             return new DynamicDOM(_MainForm.JsInvoker);
         }
-        public static string UploadToGCS(string backet, string objectName, string filePath)
+        public static string UploadToGCS(string bucket, string objectName, string filePath)
         {
-            var result = Common.MiviNo.Google.GCSHelper.Upload(backet, filePath, objectName);
+            var result = Common.MiviNo.Google.GCSHelper.Upload(bucket, filePath, objectName);
             return result;
         }
 

@@ -106,7 +106,7 @@ namespace App.Infrastructure
             _GlobalMutex = new Mutex(false, _GlobalMutexName);
             __ApplySecurityToMutex(_GlobalMutex);
 
-            byte[] asdf = new byte[1024];
+            byte[] blank = new byte[1024];
 
             void __CreateBackupFile(string filePath, int size)
             {
@@ -151,8 +151,8 @@ namespace App.Infrastructure
             _AccessorOut = _OutMemMap.CreateViewAccessor();
 
             // 1.x) 清一下
-            _AccessorIn.WriteArray(0, asdf, 0, asdf.Length);
-            _AccessorOut.WriteArray(0, asdf, 0, asdf.Length);
+            _AccessorIn.WriteArray(0, blank, 0, blank.Length);
+            _AccessorOut.WriteArray(0, blank, 0, blank.Length);
 
             _DequeueCallback = dequeueCallback;
             _Mode = 1;
@@ -287,8 +287,8 @@ namespace App.Infrastructure
         {
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(obj);
 
-            int DEQUEUE_MAX_RETRY = 4;
-            for (int i = 0; i < DEQUEUE_MAX_RETRY; i++)
+            int ENQUEUE_MAX_RETRY = 4;
+            for (int i = 0; i < ENQUEUE_MAX_RETRY; i++)
             {
                 if (_InternalWrite(json, extra))
                 {

@@ -78,14 +78,14 @@ namespace AldeDor.App.Infrastructure
                 var path = EnvManager.Instance.Get("RmRBCPath", @"C:\Users\devuser\source\repos\AldeDor\RmRBC\bin\Debug\net8.0-windows\RmRBC.exe");
                 var parentDir = System.IO.Path.GetDirectoryName(path);
                 _RBProc = UnelevatedStarter.StartUnelevatedProcess(path, $"{_Ipc.Suffix}", parentDir);
-                var HellowResult = await _PostAndGetResultAsync(new
+                var helloResult = await _PostAndGetResultAsync(new
                 {
                     cmd = "hello",
                     browserType = browser,
                     hostPid = _RBProc!.Id,
                     id = Guid.NewGuid()
                 });
-                if (!HellowResult.Item1)
+                if (!helloResult.Item1)
                 {
                     await ShutDown(); // 起動できなかった分を片付け、次の GetReady をやり直せるように
                     return RBCResultStatus.Error;
@@ -318,13 +318,13 @@ namespace AldeDor.App.Infrastructure
         {
             if (!dobj.Has("rid"))
                 return;
-            dynamic dJack = dobj;
-            string callback = dJack.ack;
-            Guid rid = Guid.Parse(dJack.rid.ToString());
+            dynamic dyn = dobj;
+            string callback = dyn.ack;
+            Guid rid = Guid.Parse(dyn.rid.ToString());
             if (_CmdTrack.TryGetValue(rid, out CMD cmd))
             {
                 if(callback == "exec-js")
-                    cmd.resultString = dJack.result;
+                    cmd.resultString = dyn.result;
                 cmd.waiter.TrySetResult();
             }
         }

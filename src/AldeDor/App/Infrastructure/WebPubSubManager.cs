@@ -392,7 +392,7 @@ namespace App.Infrastructure
 								// 最初に受け取ったpongのユーザーIDを記録（オンラインのユーザー）
 								_UserAccounts.Clear();
 								_UserAccounts.Add(_UserId, DateTime.Now);
-								_PingId = (string)id;
+								_PingId = id;
 								_PongFirstReceived = DateTime.Now;
 							}
 

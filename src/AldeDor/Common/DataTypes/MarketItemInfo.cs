@@ -372,21 +372,21 @@ namespace Common.DataTypes
 
 		public List<KeyValuePair<string, string>> FilterExtraString(Func<string, bool> filter)
 		{
-			var filterdList = new List<KeyValuePair<string, string>>();
+			var filteredList = new List<KeyValuePair<string, string>>();
 			if (_Extra == null)
 			{
-				return filterdList;
+				return filteredList;
 			}
 
 			foreach (var kv in _Extra)
 			{
 				if (kv.Value is string str && filter(str))
 				{
-					filterdList.Add(new KeyValuePair<string, string>(kv.Key, str));
+					filteredList.Add(new KeyValuePair<string, string>(kv.Key, str));
 				}
 			}
 
-			return filterdList;
+			return filteredList;
 		}
 
 		public List<KeyValuePair<string, string>> FilterPropString(Func<string, bool> filter, params string[] fields)
@@ -798,7 +798,7 @@ namespace Common.DataTypes
 					break;
 
 				case LiteralExpressionSyntax literalSyntax:
-					_Content.Push((object?)new { type = "Literal", value = literalSyntax.Token.Value });
+					_Content.Push(new { type = "Literal", value = literalSyntax.Token.Value });
 					break;
 
 				case BlockSyntax block:
@@ -815,7 +815,7 @@ namespace Common.DataTypes
 					}
 					else
 					{
-						_Content.Push((object?)new { type = "Boolean", value = false });
+						_Content.Push(new { type = "Boolean", value = false });
 					}
 					var returnValue = _Content.Pop();
 

@@ -157,11 +157,11 @@ namespace Common
 
             // 鍵を 32バイトに変換
             var keyHash = key.ToSHA256();
-            string byt = keyHash.Substring(0, 32);
+            string aesKey = keyHash.Substring(0, 32);
 
             using (var aes = Aes.Create())
             {
-                aes.Key = Encoding.UTF8.GetBytes(byt);
+                aes.Key = Encoding.UTF8.GetBytes(aesKey);
                 aes.GenerateIV();
 
                 using ICryptoTransform encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
@@ -185,7 +185,7 @@ namespace Common
 
             // 鍵を 32バイトに変換
             var keyHash = key.ToSHA256();
-            string byt = keyHash.Substring(0, 32);
+            string aesKey = keyHash.Substring(0, 32);
 
             using (var aes = Aes.Create())
             {
@@ -193,7 +193,7 @@ namespace Common
                 var iv = new byte[aes.IV.Length];
                 Array.Copy(fullCipher, 0, iv, 0, iv.Length);
 
-                using ICryptoTransform decryptor = aes.CreateDecryptor(Encoding.UTF8.GetBytes(byt), iv);
+                using ICryptoTransform decryptor = aes.CreateDecryptor(Encoding.UTF8.GetBytes(aesKey), iv);
 
                 using var ms = new MemoryStream(fullCipher, iv.Length, fullCipher.Length - iv.Length);
                 using var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
