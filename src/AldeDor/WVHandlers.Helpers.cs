@@ -54,7 +54,6 @@ namespace AldeDor
                 SD_LOG.Err("[chk latest ver] Invalid application was selected." + _CurrentSelectedLaunchAppName);
                 return (false, "選択したアプリIDが異常です.");
             }
-            var acfg = _AppConfig[_CurrentSelectedLaunchAppName];
             this.ver = ver;
 
             try
@@ -63,28 +62,23 @@ namespace AldeDor
                 {
                     case "AI":
                         {
-                            var (ok, mes) = await _CheckLatestVersion_AI();
-                            return (ok, mes);
+                            return await _CheckLatestVersion_AI();
                         }
                     case "MK2":
                         {
-                            var (ok, mes) = await _CheckLatestVersion_AIMk2();
-                            return (ok, mes);
+                            return await _CheckLatestVersion_AIMk2();
                         }
                     case "PRO":
                         {
-                            var (ok, mes) = await _CheckLatestVersion_Pro();
-                            return (ok, mes);
+                            return await _CheckLatestVersion_Pro();
                         }
                     case "CONFIG":
                         {
-                            var (ok, mes) = await _CheckLatestVersion_Config();
-                            return (ok, mes);
+                            return await _CheckLatestVersion_Config();
                         }
                     case "ADMIN":
                         {
-                            var (ok, mes) = await _CheckLatestVersion_Admin();
-                            return (ok, mes);
+                            return await _CheckLatestVersion_Admin();
                         }
                     default:
                         throw new Exception("[launch app] Invalid application. " + _CurrentSelectedLaunchAppName);
@@ -112,7 +106,6 @@ namespace AldeDor
                 SD_LOG.Err("[chk latest ver] Invalid application was selected." + _CurrentSelectedLaunchAppName);
                 return (false, "サポート外アプリケーションが選択されました.<br>起動できません.");
             }
-            var acfg = _AppConfig[_CurrentSelectedLaunchAppName];
 
             try
             {
@@ -120,28 +113,23 @@ namespace AldeDor
                 {
                     case "AI":
                         {
-                            var (ok, mes) = await _LaunchApp_AI();
-                            return (ok, mes);
+                            return await _LaunchApp_AI();
                         }
                     case "MK2":
                         {
-                            var (ok, mes) = await _LaunchApp_Mk2();
-                            return (ok, mes);
+                            return await _LaunchApp_Mk2();
                         }
                     case "PRO":
                         {
-                            var (ok, mes) = await _LaunchApp_Pro();
-                            return (ok, mes);
+                            return await _LaunchApp_Pro();
                         }
                     case "CONFIG":
                         {
-                            var (ok, mes) = await _LaunchApp_Config();
-                            return (ok, mes);
+                            return await _LaunchApp_Config();
                         }
                     case "ADMIN":
                         {
-                            var (ok, mes) = await _LaunchApp_Admin();
-                            return (ok, mes);
+                            return await _LaunchApp_Admin();
                         }
                     default:
                         throw new Exception("[launch app] Invalid application. " + _CurrentSelectedLaunchAppName);

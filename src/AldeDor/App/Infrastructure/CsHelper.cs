@@ -37,8 +37,7 @@ namespace App.Infrastructure
         }
         public static string UploadToGCS(string bucket, string objectName, string filePath)
         {
-            var result = Common.MiviNo.Google.GCSHelper.Upload(bucket, filePath, objectName);
-            return result;
+            return Common.MiviNo.Google.GCSHelper.Upload(bucket, filePath, objectName);
         }
 
 
@@ -96,9 +95,7 @@ namespace App.Infrastructure
 
         public static (bool, int, string) GetAzFSObjectInfo(string path)
         {
-            var task = AzFSHelper.GetObjectInfo(path);
-            var (exists, code, body) = task.GetAwaiter().GetResult();
-            return (exists, code, body);
+            return AzFSHelper.GetObjectInfo(path).GetAwaiter().GetResult();
         }
         public static string GetDirectoryFingerprint(string path)
         {

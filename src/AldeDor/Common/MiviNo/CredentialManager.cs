@@ -60,8 +60,7 @@ namespace Common
                     CREDENTIAL cred = Marshal.PtrToStructure<CREDENTIAL>(credPtr);
                     if (cred.CredentialBlobSize > 0)
                     {
-                        string password = Marshal.PtrToStringUni(cred.CredentialBlob, (int)cred.CredentialBlobSize / 2);
-                        return password;
+                        return Marshal.PtrToStringUni(cred.CredentialBlob, (int)cred.CredentialBlobSize / 2);
                     }
                 }
                 finally
@@ -178,8 +177,7 @@ namespace Common
                     CREDENTIAL cred = Marshal.PtrToStructure<CREDENTIAL>(credPtr);
                     if (cred.CredentialBlobSize > 0)
                     {
-                        string password = Marshal.PtrToStringUni(cred.CredentialBlob, (int)cred.CredentialBlobSize / 2);
-                        return password;
+                        return Marshal.PtrToStringUni(cred.CredentialBlob, (int)cred.CredentialBlobSize / 2);
                     }
                 }
                 finally
